@@ -103,6 +103,18 @@ namespace Valdavik
 
     public Uri RequestUri { get; set; }
 
+    public bool FollowRedirectsAutomatically
+    {
+      get
+      {
+        return HttpComponent.FollowRedirects;
+      }
+      set
+      {
+        HttpComponent.FollowRedirects = value;
+      }
+    }
+
     public string UserAgent
     {
       get

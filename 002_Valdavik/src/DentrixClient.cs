@@ -36,6 +36,7 @@ namespace Valdavik {
             uploadClient.DisplayStatus += new UploadClient.CommandCallback(DisplayStatus);
             uploadClient.InitialUpload += new UploadClient.UploadCallback(InitialUpload);
             uploadClient.HourlyUpload += new UploadClient.UploadCallback(HourlyUpload);
+            uploadClient.DailyUpload += new UploadClient.UploadCallback(DailyUpload);
 
             return uploadClient.RunCommand(args);
         }

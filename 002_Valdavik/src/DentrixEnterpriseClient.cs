@@ -1,6 +1,3 @@
-using Valdavik.Web;
-using Valdavik.Web.Model;
-using CodeBase;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -60,6 +57,7 @@ namespace Valdavik
             client.DisplayStatus += DisplayStatus;
             client.InitialUpload += InitialUpload;
             client.HourlyUpload += HourlyUpload;
+            client.DailyUpload += DailyUpload;
 
             return client.RunCommand(args);
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Models = Valdavik;
 
 namespace Valdavik
 {
@@ -37,6 +38,7 @@ namespace Valdavik
         client.DisplayStatus += DisplayStatus;
         client.InitialUpload += InitialUpload;
         client.HourlyUpload += HourlyUpload;
+        client.DailyUpload += DailyUpload;
         return client.RunCommand(args);
     }
 
@@ -93,9 +95,9 @@ namespace Valdavik
         Logger.Log("Performing initial upload, past {0} days", pastDays);
 
         client.Upload(now,
-                    allTransactions: GetAllTransactions(then, now),
+                    transactions: GetAllTransactions(then, now),
                     appointments: null,
-                    customerSince: null,
+                    lastCustomerUpdate: null,
                     customers: null,
                     locations: GetLocations());
     }
@@ -170,12 +172,12 @@ namespace Valdavik
         }
 
         client.Upload(now,
-                    allTransactions: GetRecentTransactions(then, now),
+                    transactions: GetRecentTransactions(then, now),
                     appointments: appointments,
-                    customerSince: customerSince,
+                    lastCustomerUpdate: customerSince,
                     customers: customers,
                     locations: null,
-                    vehiclesSince: vehiclesSince,
+                    lastVehicleUpdate: vehiclesSince,
                     vehicles: vehicles
                 );
     }
@@ -190,9 +192,9 @@ namespace Valdavik
         // update all of our locations
         var now = args.Now;
         client.Upload(now,
-                    allTransactions: null,
+                    transactions: null,
                     appointments: null,
-                    customerSince: null,
+                    lastCustomerUpdate: null,
                     customers: null,
                     locations: GetLocations()
                 );

@@ -13,6 +13,7 @@ namespace Valdavik {
       client.DisplayStatus += DisplayStatus;
       client.InitialUpload += InitialUpload;
       client.HourlyUpload += HourlyUpload;
+      client.DailyUpload += DailyUpload;
       return client.RunCommand(args);
     }
 

@@ -33,6 +33,7 @@ namespace Valdavik
 			uploader.DisplayStatus += DisplayStatus;
 			uploader.InitialUpload += InitialUpload;
 			uploader.HourlyUpload += HourlyUpload;
+			uploader.DailyUpload += DailyUpload;
 
 			// Throws when no config file is found or the test query fails, so no command runs
 			// without a database.

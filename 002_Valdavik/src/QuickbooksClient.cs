@@ -39,6 +39,7 @@ namespace Valdavik
             fhClient.DisplayStatus += DisplayStatus;
             fhClient.InitialUpload += InitialUpload;
             fhClient.HourlyUpload += HourlyUpload;
+            fhClient.DailyUpload += DailyUpload;
 
             return fhClient.RunCommand(args);
         }

@@ -26,6 +26,7 @@ namespace Valdavik
             client.DisplayStatus += DisplayStatus;
             client.InitialUpload += InitialUpload;
             client.HourlyUpload += HourlyUpload;
+            client.DailyUpload += DailyUpload;
             // The handlers must be attached before RunCommand, which returns the process exit
             // code.
             return client.RunCommand(args);

@@ -77,15 +77,12 @@ namespace Valdavik
         }
 
         /// <summary>
-        /// GetFolder throws when the folder is missing, so the exception serves as the existence
-        /// test.
+        /// GetFolder gives null when the folder is missing, and then the folder is created.
         /// </summary>
         private static void InitTaskFolder(TaskService taskService, string folderName)
         {
-            try
-            { taskService.GetFolder(folderName); }
-            catch (Exception)
-            { taskService.RootFolder.CreateFolder(folderName); }
+            if (taskService.GetFolder(folderName) == null)
+                taskService.RootFolder.CreateFolder(folderName);
         }
 
         // Will REPLACE existing task, since CreateOrUpdate = 6

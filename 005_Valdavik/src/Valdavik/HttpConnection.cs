@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -97,6 +98,68 @@ namespace Valdavik
                     throw new WebException(err);
                 }
                 return body;
+            }
+        }
+
+        /// <summary>
+        /// Asks for the update at the state's StartingUrl, following redirects as the request factory
+        /// does not: at most 20, and never from HTTPS to HTTP. 200 saves the update to a file, 304 means
+        /// the saved ETag is current. An update request keeps the new ETag, and the last URL that
+        /// redirected as the new StartingUrl; a verification request sends no ETag and saves nothing.
+        /// </summary>
+        public static UpdateResult RequestUpdate(bool isVerificationRequest = false)
+        {
+            var state = UpdaterState.GetActiveState();
+            var url = new Uri(state.StartingUrl);
+            var redirectingUrls = new List<Uri>();
+            while (true)
+            {
+                var webRequest = webRequestFactory.Create(url.ToString());
+                webRequest.Method = "GET";
+                webRequest.UserAgent = UserAgent;
+                webRequest.AutomaticDecompression = DecompressionMethods.GZip;
+                if (!isVerificationRequest && !string.IsNullOrEmpty(state.LastETag))
+                    webRequest.SetHeader("If-None-Match", state.LastETag);
+
+                using (var response = webRequest.GetResponse())
+                {
+                    var status = response.StatusCode;
+                    if (status == HttpStatusCode.MovedPermanently || status == HttpStatusCode.Found)
+                    {
+                        if (redirectingUrls.Count >= 20)
+                            throw new WebException("Exceeded max number of redirects.  Last redirect pointed to: " + response.RedirectUrl);
+                        var redirectUrl = new Uri(response.RedirectUrl);
+                        if (url.Scheme == Uri.UriSchemeHttps && redirectUrl.Scheme != Uri.UriSchemeHttps)
+                            throw new WebException("Refusing redirect from HTTPS to non-HTTPS URL: " + redirectUrl);
+                        redirectingUrls.Add(url);
+                        url = redirectUrl;
+                        continue;
+                    }
+
+                    string fileName = null;
+                    if (status == HttpStatusCode.OK)
+                    {
+                        fileName = SetupDownloadPath(url.AbsolutePath);
+                        using (var file = File.Create(fileName))
+                            response.GetResponseStream().CopyTo(file);
+                    }
+                    else if (status != HttpStatusCode.NotModified)
+                    {
+                        var body = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                        throw new WebException($"Update server responded with {status}: {body}");
+                    }
+
+                    var etag = response.GetHeader("ETag");
+                    if (!isVerificationRequest)
+                    {
+                        if (status == HttpStatusCode.OK)
+                            state.LastETag = etag;
+                        if (redirectingUrls.Count > 0)
+                            state.StartingUrl = redirectingUrls.Last().AbsoluteUri;
+                        state.SaveOnUpdate();
+                    }
+                    return new UpdateResult(status, fileName, etag);
+                }
             }
         }
 

@@ -67,9 +67,19 @@ namespace Valdavik
                 return this.request.GetRequestStream();
             }
 
+            /// <summary>
+            /// A response of another status than success is returned as well, for the caller to check.
+            /// </summary>
             public IHttpWebResponse GetResponse()
             {
-                return new MicrosoftHttpWebResponse((HttpWebResponse)this.request.GetResponse());
+                try
+                {
+                    return new MicrosoftHttpWebResponse((HttpWebResponse)this.request.GetResponse());
+                }
+                catch (WebException e) when (e.Response is HttpWebResponse)
+                {
+                    return new MicrosoftHttpWebResponse((HttpWebResponse)e.Response);
+                }
             }
         }
 

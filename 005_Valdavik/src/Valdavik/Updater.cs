@@ -53,6 +53,7 @@ namespace Valdavik
 
         private static int Main(string[] args)
         {
+            Costura.AssemblyLoader.Attach();
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             int result = 0;
