@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Starts the stand-in databases, as root, and (re)loads each one from its plain SQL file:
+# mariadb/*.sql into MariaDB (one database a file, named after it), firebird/*.sql into Firebird
+# databases under /var/lib/firebird/3.0/data, named after the file.
+set -euo pipefail
+HERE="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
+
+if ! mysqladmin ping >/dev/null 2>&1; then
+  service mariadb start >/dev/null
+fi
+for sql in "$HERE"/mariadb/*.sql; do
+  [ -e "$sql" ] || continue
+  db="$(basename "$sql" .sql)"
+  mysql -e "DROP DATABASE IF EXISTS \`$db\`; CREATE DATABASE \`$db\`;"
+  mysql "$db" < "$sql"
+done
+
+if ls "$HERE"/firebird/*.sql >/dev/null 2>&1; then
+  if ! (exec 3<>/dev/tcp/127.0.0.1/3050) 2>/dev/null; then
+    service firebird3.0 start >/dev/null
+    for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/3050) 2>/dev/null && break; sleep 0.2; done
+  fi
+  for sql in "$HERE"/firebird/*.sql; do
+    db="/var/lib/firebird/3.0/data/$(basename "$sql" .sql).fdb"
+    rm -f "$db"
+    { echo "CREATE DATABASE '$db';"; cat "$sql"; } | isql-fb -q -user SYSDBA >/dev/null
+    chown firebird:firebird "$db"
+  done
+fi
