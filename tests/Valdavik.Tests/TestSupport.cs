@@ -26,7 +26,7 @@ namespace Valdavik.Tests
     public class Received
     {
         public string method, host, path, user, userAgent, requestId;
-        public string body;
+        public object body;
     }
 
     public static class TestSupport
