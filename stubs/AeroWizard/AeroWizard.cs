@@ -81,7 +81,6 @@ namespace AeroWizard
       backButton.Click += (sender, e) => PreviousPage();
       nextButton.Click += (sender, e) => NextPage();
       cancelButton.Click += (sender, e) => Cancelling?.Invoke(this, new CancelEventArgs());
-      Resize += (sender, e) => LayoutParts();
       LayoutParts();
     }
 
@@ -115,6 +114,12 @@ namespace AeroWizard
         UpdateButtons();
         SelectedPageChanged?.Invoke(this, EventArgs.Empty);
       }
+    }
+
+    protected override void OnLayout(LayoutEventArgs levent)
+    {
+      LayoutParts();
+      base.OnLayout(levent);
     }
 
     void LayoutParts()
