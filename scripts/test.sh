@@ -15,6 +15,11 @@ export MONO_IOMAP=all
 export TASKSCHEDULER_DIR="$TEST_HOME/tasks"
 
 bash scripts/setup.sh
+# The Setup Wizard's tests show it on a display of Xvfb's.
+if [ -z "${DISPLAY:-}" ]; then
+  export DISPLAY=:99
+  pgrep -f "Xvfb :99" >/dev/null || { Xvfb :99 -screen 0 1024x768x24 >/dev/null 2>&1 & sleep 1; }
+fi
 dotnet build Valdavik.sln -nologo -v q -clp:ErrorsOnly
 bash scripts/package.sh
 
