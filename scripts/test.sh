@@ -13,6 +13,10 @@ export MONO_REGISTRY_PATH="$TEST_HOME/registry"
 export MONO_EVENTLOG_TYPE="local:$TEST_HOME/eventlog"
 export MONO_IOMAP=all
 export TASKSCHEDULER_DIR="$TEST_HOME/tasks"
+export DENTRIX_API_STATE="$TEST_HOME/dentrix-api"
+# The native Dentrix API stand-in and the msiexec stand-in.
+export LD_LIBRARY_PATH="$ROOT/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export PATH="$ROOT/stubs/msiexec:$PATH"
 
 bash scripts/setup.sh
 # The Setup Wizard's tests show it on a display of Xvfb's.

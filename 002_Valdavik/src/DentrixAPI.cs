@@ -56,12 +56,16 @@ namespace Valdavik
                 {
                     FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "BririVo.exe"),
                     CreateNoWindow = true,
-                    UseShellExecute = false
+                    UseShellExecute = false,
+                    // BririVo serves until its standard input gives a line, and says when it listens.
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true
                 };
                 process = new Process { StartInfo = processInfo };
                 // The helper hosts the service at the fixed localhost endpoint. It is started for
                 // this one call and killed in the finally block, even when the call throws.
                 process.Start();
+                process.StandardOutput.ReadLine();
                 int result = GetDentrixAPIServiceClient().RegisterUser(key_var);
 
                 // Any non-zero return code counts as failure. The helper process is still killed
@@ -148,12 +152,16 @@ namespace Valdavik
                 {
                     FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "BririVo.exe"),
                     CreateNoWindow = true,
-                    UseShellExecute = false
+                    UseShellExecute = false,
+                    // BririVo serves until its standard input gives a line, and says when it listens.
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true
                 };
                 process = new Process { StartInfo = processInfo };
                 // Same start-call-kill pattern as RegisterDentrixAPIUser. An exception from the
                 // service call propagates after the process is killed.
                 process.Start();
+                process.StandardOutput.ReadLine();
 
                 connectionString = GetDentrixAPIServiceClient().GetConnectionString(userId, password);
             }

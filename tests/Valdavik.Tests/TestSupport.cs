@@ -71,6 +71,25 @@ namespace Valdavik.Tests
             }
         }
 
+        /// <summary>
+        /// A fresh Upload Client key, whose account the cloud then holds too, so that the sync
+        /// before a command keeps these values.
+        /// </summary>
+        public static void ResetAccount(string loader, Dictionary<string, string> values)
+        {
+            ResetRegistry(loader, values);
+            ClientState.InitializeNewActiveState();
+            HttpConnection.webRequestFactory = new LicensedChilkatFactory();
+            RemoteAccountSync.SyncToCloud(ClientState.REGISTRY_KEY);
+        }
+
+        /// <summary>Registers the Upload Client's tasks, as its installer does, so that /Daily finds them.</summary>
+        public static void InstallTasks()
+        {
+            ScheduledTasksInstaller.getExecPath = () => BinFolder + "/UploadClient.exe";
+            new ScheduledTasksInstaller().Install(new System.Collections.Hashtable());
+        }
+
         public static Dictionary<string, string> Credentials()
         {
             return new Dictionary<string, string> { { "BusinessID", BusinessID }, { "ApiKey", ApiKey } };
