@@ -1,7 +1,8 @@
 // Stand-in for Open Dental's OpenDentBusiness.dll, which can't be had: only the members the
 // Upload Client calls, reading the appointment, patient and provider tables of a MySQL or MariaDB
 // database over ODBC (the driver is the one the environment variable OPENDENTAL_ODBC_DRIVER names,
-// "MariaDB Unicode" by default). opendental.sql beside this file makes such a database.
+// "MariaDB Unicode" by default). stubs/databases/mariadb/opendental.sql makes such a database, and
+// DentalConfig.xml, deployed beside this library in the install folder, names it.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,0 +1,133 @@
+using Microsoft.Win32;
+using OpenDentBusiness;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Valdavik.Tests
+{
+    /// <summary>
+    /// Open Dental through the OpenDentBusiness stand-in in its install folder (bin/OpenDental) and
+    /// its MariaDB database, from the start of the Upload Client, behind the licence check.
+    /// </summary>
+    public class OpenDentalTests : IDisposable
+    {
+        const string InstallKey = @"SOFTWARE\MakeMSI\PersistingProperties\OpenDental";
+
+        public OpenDentalTests()
+        {
+            var values = TestSupport.Credentials();
+            values["LastUpload"] = new DateTime(2026, 12, 9, 12, 0, 0).ToString();
+            TestSupport.ResetAccount("Valdavik.OpenDentalLoader", values);
+            Registry.LocalMachine.CreateSubKey(InstallKey).SetValue("INSTALLDIR", Path.Combine(TestSupport.BinFolder, "OpenDental"));
+            DateTimeExtensions.GetDateTimeNow = () => new DateTime(2026, 12, 11, 12, 0, 0);
+        }
+
+        /// <summary>Open Dental's types load once the loader's resolver is in place, as its Main puts it.</summary>
+        static void Resolve()
+        {
+            string output;
+            TestSupport.RunProgram(out output);
+        }
+
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(InstallKey, false);
+            DateTimeExtensions.GetDateTimeNow = () => DateTime.Now;
+            HttpConnection.webRequestFactory = null;
+        }
+
+        static Dictionary<string, object> Body(long mark)
+        {
+            return (Dictionary<string, object>)TestSupport.ReceivedSince(mark).Single(r => (string)r["path"] == "/v1/upload")["body"];
+        }
+
+        static List<Dictionary<string, object>> Items(Dictionary<string, object> parent, string name)
+        {
+            return parent.ContainsKey(name) ? ((System.Collections.IEnumerable)parent[name]).Cast<Dictionary<string, object>>().ToList() : new List<Dictionary<string, object>>();
+        }
+
+        [Fact]
+        public void HourlyUploadsCompletedAppointmentsAndChangedPatients()
+        {
+            var mark = TestSupport.CloudMark();
+            string output;
+            Assert.True(TestSupport.RunProgram(out output, "/Hourly") == 0, output);
+            var body = Body(mark);
+            var transactions = Items(body, "transactions").OrderBy(t => t["id"]).ToList();
+            Assert.Equal(new[] { "100", "102" }, transactions.Select(t => t["id"]));
+            Assert.Equal("Iris J. King, DMD", ((Dictionary<string, object>)transactions[0]["provider"])["name"]);
+            Assert.False(transactions[1].ContainsKey("provider"));
+            var customers = (Dictionary<string, object>)body["customers"];
+            Assert.Equal(new[] { "10" }, Items(customers, "active").Select(c => c["id"]));
+            Assert.Equal(new[] { "11", "13" }, Items(customers, "inactive").Select(c => c["id"]).OrderBy(id => id));
+        }
+
+        [Fact]
+        public void InitialDailyAndStatusRun()
+        {
+            var mark = TestSupport.CloudMark();
+            string output;
+            Assert.True(TestSupport.RunProgram(out output, "/Initial") == 0, output);
+            Assert.Equal(new[] { "100", "102", "105" }, Items(Body(mark), "transactions").Select(t => (string)t["id"]).OrderBy(id => id));
+            TestSupport.InstallTasks();
+            Assert.True(TestSupport.RunProgram(out output, "/Daily") == 0, output);
+            Assert.True(TestSupport.RunProgram(out output, "/Status") == 0, output);
+            Assert.Contains("Existing patients:          4", output);
+            Assert.Contains("Transactions all time:      5", output);
+        }
+
+        [Fact]
+        public void WithNoInstallTheLoaderFails()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(InstallKey, false);
+            string output;
+            Assert.Equal(1, TestSupport.RunProgram(out output, "/Status"));
+            Assert.Contains("Could not find path to OpenDental installation", output);
+        }
+
+        /// <summary>Open Dental's types stay out of the signatures, so the tests are found before they load.</summary>
+        static object NewPatient(int age, int method = (int)ContactMethod.None, int status = (int)PatientStatus.Patient)
+        {
+            Resolve();
+            return new Patient { PatNum = 7, FName = "Amy", LName = "Adams", Birthdate = age == 0 ? DateTime.MinValue : DateTime.Today.AddYears(-age).AddDays(-1), PatStatus = (PatientStatus)status, PreferContactMethod = (ContactMethod)method };
+        }
+
+        [Fact]
+        public void OnlyPatientsOverThirteenOrOfUnknownAgeAreValid()
+        {
+            Assert.True(OpenDentalClient.IsValidPatient((Patient)NewPatient(14)));
+            Assert.True(OpenDentalClient.IsValidPatient((Patient)NewPatient(0)));
+            Assert.False(OpenDentalClient.IsValidPatient((Patient)NewPatient(13)));
+        }
+
+        [Fact]
+        public void AnActivePatientIsAPatientWhoMayBeCalled()
+        {
+            var active = typeof(OpenDentalClient).GetMethod("IsActivePatient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.True((bool)active.Invoke(null, new object[] { NewPatient(30) }));
+            Assert.False((bool)active.Invoke(null, new object[] { NewPatient(30, (int)ContactMethod.DoNotCall) }));
+            Assert.False((bool)active.Invoke(null, new object[] { NewPatient(30, status: (int)PatientStatus.Inactive) }));
+            Assert.False((bool)active.Invoke(null, new object[] { NewPatient(10) }));
+        }
+
+        [Fact]
+        public void TheCustomersPhoneIsThePreferredOneThenWirelessHomeWork()
+        {
+            var patient = (Patient)NewPatient(30, (int)ContactMethod.WkPhone);
+            patient.WkPhone = "work";
+            patient.HmPhone = "home";
+            patient.WirelessPhone = "cell";
+            Assert.Equal("work", OpenDentalClient.CustomerFromPatient(patient).phone);
+            patient.PreferContactMethod = ContactMethod.Email;
+            Assert.Equal("cell", OpenDentalClient.CustomerFromPatient(patient).phone);
+            patient.WirelessPhone = null;
+            Assert.Equal("home", OpenDentalClient.CustomerFromPatient(patient).phone);
+            patient.PreferContactMethod = ContactMethod.WirelessPh;
+            Assert.Equal("home", OpenDentalClient.CustomerFromPatient(patient).phone);
+            Assert.Equal("A", OpenDentalClient.CustomerFromPatient(patient).surname);
+        }
+    }
+}
