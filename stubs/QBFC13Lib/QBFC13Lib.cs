@@ -8,6 +8,7 @@
 //     <Employee ListID="" Name="" />
 //   </Company>
 // and the file that QuickBooks has open is the one the environment variable QUICKBOOKS_OPEN_FILE names.
+// Company.xml beside this file, built into bin/QuickBooks, is one.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
