@@ -29,7 +29,7 @@ namespace Chilkat
     /// </summary>
     public HttpResponse SynchronousRequest(string domain, int port, bool ssl, HttpRequest request)
     {
-      var uri = new UriBuilder(ssl ? "https" : "http", domain, port, request.Path).Uri;
+      var uri = new Uri(new UriBuilder(ssl ? "https" : "http", domain, port).Uri, request.Path);
       var webRequest = (HttpWebRequest)WebRequest.Create(uri);
       webRequest.Method = request.HttpVerb;
       webRequest.AllowAutoRedirect = FollowRedirects;

@@ -1,6 +1,8 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Data;
+using Xunit;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -129,6 +131,84 @@ namespace Valdavik.Tests
                 process.WaitForExit(timeoutMs);
                 output += stderr.Result;
                 return process.ExitCode;
+            }
+        }
+    }
+}
+
+namespace Valdavik.Tests
+{
+    /// <summary>Runs a loader's commands from the start of the Upload Client against its stand-in database.</summary>
+    public abstract class LoaderTestBase : IDisposable
+    {
+        public static readonly DateTime Now = new DateTime(2025, 6, 11, 12, 0, 0);
+
+        /// <summary>The ODBC connection string of a stand-in MariaDB database.</summary>
+        public static string Odbc(string database, string extra = "")
+        {
+            return "Driver={MariaDB Unicode};Server=localhost;Database=" + database + ";Uid=valdavik;Pwd=odbc-1001;" + extra;
+        }
+
+        protected LoaderTestBase(string loader, Dictionary<string, string> values)
+        {
+            var all = TestSupport.Credentials();
+            all["LastUpload"] = new DateTime(2025, 6, 10, 6, 0, 0).ToString();
+            foreach (var value in values)
+                all[value.Key] = value.Value;
+            TestSupport.ResetAccount(loader, all);
+            DateTimeExtensions.GetDateTimeNow = () => Now;
+        }
+
+        public virtual void Dispose()
+        {
+            DateTimeExtensions.GetDateTimeNow = () => DateTime.Now;
+            HttpConnection.webRequestFactory = null;
+        }
+
+        /// <summary>Runs the command and gives the body of the one upload it made.</summary>
+        protected static Dictionary<string, object> Upload(params string[] args)
+        {
+            var mark = TestSupport.CloudMark();
+            string output;
+            Assert.True(TestSupport.RunProgram(out output, args) == 0, output);
+            return (Dictionary<string, object>)TestSupport.ReceivedSince(mark).Single(r => (string)r["path"] == "/v1/upload")["body"];
+        }
+
+        protected static List<Dictionary<string, object>> Items(Dictionary<string, object> parent, string name)
+        {
+            return parent != null && parent.ContainsKey(name) ? ((System.Collections.IEnumerable)parent[name]).Cast<Dictionary<string, object>>().ToList() : new List<Dictionary<string, object>>();
+        }
+
+        protected static IEnumerable<string> Ids(Dictionary<string, object> parent, string name)
+        {
+            return Items(parent, name).Select(item => (string)item["id"]).OrderBy(id => id);
+        }
+
+        protected static string Output(params string[] args)
+        {
+            string output;
+            Assert.True(TestSupport.RunProgram(out output, args) == 0, output);
+            return output;
+        }
+
+        /// <summary>A table of text columns, as the connection classes give them.</summary>
+        public static DataTable Table(string columns, params object[][] rows)
+        {
+            var table = new DataTable();
+            foreach (var column in columns.Split(','))
+                table.Columns.Add(column.Trim());
+            foreach (var row in rows)
+                table.Rows.Add(row);
+            return table;
+        }
+
+        public static object Scalar(string connectString, string sql)
+        {
+            using (var connection = new System.Data.Odbc.OdbcConnection(connectString))
+            using (var command = new System.Data.Odbc.OdbcCommand(sql, connection))
+            {
+                connection.Open();
+                return command.ExecuteScalar();
             }
         }
     }
