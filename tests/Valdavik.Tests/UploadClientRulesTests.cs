@@ -94,24 +94,32 @@ namespace Valdavik.Tests
         }
 
         [Fact]
-        public void TheAccountSyncsFromAndToTheCloud()
+        public void TheAccountSyncsToAndFromTheCloud()
         {
-            TestSupport.ResetRegistry("Valdavik.MitchellManagerSELoader", TestSupport.Credentials());
+            var values = TestSupport.Credentials();
+            values["LocationID"] = "loc-1";
+            values["MitchellManagerDateTrigger"] = "TimeOut";
+            TestSupport.ResetRegistry("Valdavik.MitchellManagerSELoader", values);
             ClientState.InitializeNewActiveState();
             HttpConnection.webRequestFactory = new LicensedChilkatFactory();
-
-            RemoteAccountSync.SyncFromCloud(ClientState.REGISTRY_KEY);
-            using (var key = Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY))
-            {
-                Assert.Equal("loc-1", key.GetValue("LocationID"));
-                Assert.Equal("TimeOut", key.GetValue("MitchellManagerDateTrigger"));
-            }
 
             var mark = TestSupport.CloudMark();
             RemoteAccountSync.SyncToCloud(ClientState.REGISTRY_KEY);
             var posted = TestSupport.ReceivedSince(mark).Find(r => (string)r["method"] == "POST" && ((string)r["path"]).StartsWith("/admin/account/"));
             Assert.Equal("/admin/account/biz-1001/MitchellManager", posted["path"]);
             Assert.Equal("loc-1", ((Dictionary<string, object>)posted["body"])["LocationID"]);
+
+            using (var key = Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY, true))
+            {
+                key.DeleteValue("LocationID");
+                key.SetValue("MitchellManagerDateTrigger", "DatePosted");
+            }
+            RemoteAccountSync.SyncFromCloud(ClientState.REGISTRY_KEY);
+            using (var key = Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY))
+            {
+                Assert.Equal("loc-1", key.GetValue("LocationID"));
+                Assert.Equal("TimeOut", key.GetValue("MitchellManagerDateTrigger"));
+            }
         }
     }
 }
