@@ -17,42 +17,22 @@ namespace Valdavik.Tests
     /// Dentrix through the Dentrix stand-in (bin/Dentrix, the native API) and its MariaDB database,
     /// from the start of the Upload Client, behind the licence check.
     /// </summary>
-    public class DentrixTests : IDisposable
+    public class DentrixTests : LoaderTestBase
     {
         static readonly string Registrations = Environment.GetEnvironmentVariable("DENTRIX_API_STATE") ?? "/var/lib/dentrix-api";
 
-        public DentrixTests()
+        /// <summary>The developer user is registered unless a test takes that back.</summary>
+        public DentrixTests() : base("Valdavik.DentrixLoader", new Dictionary<string, string>())
         {
-            var values = TestSupport.Credentials();
-            values["LastUpload"] = new DateTime(2026, 12, 9, 12, 0, 0).ToString();
-            TestSupport.ResetAccount("Valdavik.DentrixLoader", values);
             Registry.LocalMachine.CreateSubKey(DentrixLoader.REGISTRY_KEY).SetValue("ExePath", Path.Combine(TestSupport.BinFolder, "Dentrix"));
-            DateTimeExtensions.GetDateTimeNow = () => new DateTime(2026, 12, 11, 12, 0, 0);
-            Register();
-        }
-
-        public void Dispose()
-        {
-            DateTimeExtensions.GetDateTimeNow = () => DateTime.Now;
-            HttpConnection.webRequestFactory = null;
-            DentrixConnection.Disconnect();
-        }
-
-        static void Register()
-        {
             Directory.CreateDirectory(Registrations);
             File.WriteAllText(Path.Combine(Registrations, DentrixConnection.UserName + ".registered"), "");
         }
 
-        static List<Dictionary<string, object>> Uploads(long mark)
+        public override void Dispose()
         {
-            return TestSupport.ReceivedSince(mark).Where(r => (string)r["path"] == "/v1/upload").ToList();
-        }
-
-        static object[] Transactions(Dictionary<string, object> upload)
-        {
-            var body = (Dictionary<string, object>)upload["body"];
-            return body.ContainsKey("transactions") ? ((System.Collections.IEnumerable)body["transactions"]).Cast<object>().ToArray() : new object[0];
+            DentrixConnection.Disconnect();
+            base.Dispose();
         }
 
         [Fact]
@@ -94,28 +74,19 @@ namespace Valdavik.Tests
         [Fact]
         public void HourlyUploadsTheCompletedVisitsWithTheirContacts()
         {
-            var mark = TestSupport.CloudMark();
-            string output;
-            Assert.True(TestSupport.RunProgram(out output, "/Hourly") == 0, output);
-            var transactions = Transactions(Uploads(mark).Single()).Cast<Dictionary<string, object>>().OrderBy(t => t["id"]).ToList();
+            var transactions = Items(Upload("/Hourly"), "transactions").OrderBy(t => t["id"]).ToList();
             Assert.Equal(new[] { "A1", "A2" }, transactions.Select(t => t["id"]));
-            var child = (Dictionary<string, object>)transactions[1]["customer"];
-            Assert.Equal("Faye", child["given"]);
+            Assert.Equal("Faye", ((Dictionary<string, object>)transactions[1]["customer"])["given"]);
             Assert.Equal("Carl Moss", ((Dictionary<string, object>)transactions[1]["provider"])["name"]);
         }
 
         [Fact]
         public void InitialDailyAndStatusRun()
         {
-            var mark = TestSupport.CloudMark();
-            string output;
-            Assert.True(TestSupport.RunProgram(out output, "/Initial") == 0, output);
-            Assert.Contains("Performing initial upload, past 30 days", output);
+            Assert.Contains("Performing initial upload, past 30 days", Output("/Initial"));
             TestSupport.InstallTasks();
-            Assert.True(TestSupport.RunProgram(out output, "/Daily") == 0, output);
-            Assert.Equal(2, Uploads(mark).Count);
-            Assert.Equal(0, TestSupport.RunProgram(out output, "/Status"));
-            Assert.Contains("Existing patients:", output);
+            Output("/Daily");
+            Assert.Contains("Existing patients:", Output("/Status"));
         }
 
         static DataRow Patient(string birth, string flags = "0", string status = "1", string mobile = "5550001", string work = "", string ext = "")

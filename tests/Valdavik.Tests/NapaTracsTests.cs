@@ -7,38 +7,15 @@ using Xunit;
 namespace Valdavik.Tests
 {
     /// <summary>NAPA TRACS on its Firebird stand-in database, from the start of the Upload Client, behind the licence check.</summary>
-    public class NapaTracsTests : IDisposable
+    public class NapaTracsTests : LoaderTestBase
     {
-        public const string ConnectString = "Server=localhost;User=VALDAVIK;Password=napatracs-1001;Database=/var/lib/firebird/3.0/data/napatracs.fdb";
-
-        public NapaTracsTests()
-        {
-            var values = TestSupport.Credentials();
-            values["LastUpload"] = new DateTime(2025, 6, 10, 12, 0, 0).ToString();
-            values["ConnectString"] = ConnectString;
-            TestSupport.ResetAccount("Valdavik.NapaTracsLoader", values);
-            DateTimeExtensions.GetDateTimeNow = () => new DateTime(2025, 6, 11, 12, 0, 0);
-        }
-
-        public void Dispose()
-        {
-            DateTimeExtensions.GetDateTimeNow = () => DateTime.Now;
-            HttpConnection.webRequestFactory = null;
-        }
-
-        static List<Dictionary<string, object>> Transactions(long mark)
-        {
-            var body = (Dictionary<string, object>)TestSupport.ReceivedSince(mark).Single(r => (string)r["path"] == "/v1/upload")["body"];
-            return body.ContainsKey("transactions") ? ((System.Collections.IEnumerable)body["transactions"]).Cast<Dictionary<string, object>>().OrderBy(t => t["id"]).ToList() : new List<Dictionary<string, object>>();
-        }
+        public NapaTracsTests() : base("Valdavik.NapaTracsLoader", new Dictionary<string, string>
+            { { "ConnectString", "Server=localhost;User=VALDAVIK;Password=napatracs-1001;Database=/var/lib/firebird/3.0/data/napatracs.fdb" } }) { }
 
         [Fact]
         public void HourlyUploadsInvoicedRepairOrdersOfActiveCustomers()
         {
-            var mark = TestSupport.CloudMark();
-            string output;
-            Assert.True(TestSupport.RunProgram(out output, "/Hourly") == 0, output);
-            var transactions = Transactions(mark);
+            var transactions = Items(Upload("/Hourly"), "transactions").OrderBy(t => t["id"]).ToList();
             Assert.Equal(new[] { "R1", "R4" }, transactions.Select(t => t["id"]));
             Assert.Equal("K1", ((Dictionary<string, object>)transactions[0]["customer"])["id"]);
             Assert.Equal("Tom Wrench", ((Dictionary<string, object>)transactions[0]["provider"])["name"]);
@@ -48,15 +25,12 @@ namespace Valdavik.Tests
         [Fact]
         public void InitialTakesTheLastWeekAndStatusCounts()
         {
-            var mark = TestSupport.CloudMark();
-            string output;
-            Assert.True(TestSupport.RunProgram(out output, "/Initial") == 0, output);
-            Assert.Equal(new[] { "R6" }, Transactions(mark).Select(t => t["id"]));
-            Assert.True(TestSupport.RunProgram(out output, "/Status") == 0, output);
+            Assert.Equal(new[] { "R6" }, Ids(Upload("/Initial"), "transactions"));
+            var output = Output("/Status");
             Assert.Contains("Active customers:                     2", output);
             Assert.Contains("Completed transactions last 30 days:  1", output);
             TestSupport.InstallTasks();
-            Assert.True(TestSupport.RunProgram(out output, "/Daily") == 0, output);
+            Output("/Daily");
         }
 
         static DataRow Customer(string active, string okToContact, string first = "Kim", string last = "Park")

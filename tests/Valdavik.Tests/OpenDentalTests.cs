@@ -12,17 +12,19 @@ namespace Valdavik.Tests
     /// Open Dental through the OpenDentBusiness stand-in in its install folder (bin/OpenDental) and
     /// its MariaDB database, from the start of the Upload Client, behind the licence check.
     /// </summary>
-    public class OpenDentalTests : IDisposable
+    public class OpenDentalTests : LoaderTestBase
     {
         const string InstallKey = @"SOFTWARE\MakeMSI\PersistingProperties\OpenDental";
 
-        public OpenDentalTests()
+        public OpenDentalTests() : base("Valdavik.OpenDentalLoader", new Dictionary<string, string>())
         {
-            var values = TestSupport.Credentials();
-            values["LastUpload"] = new DateTime(2026, 12, 9, 12, 0, 0).ToString();
-            TestSupport.ResetAccount("Valdavik.OpenDentalLoader", values);
             Registry.LocalMachine.CreateSubKey(InstallKey).SetValue("INSTALLDIR", Path.Combine(TestSupport.BinFolder, "OpenDental"));
-            DateTimeExtensions.GetDateTimeNow = () => new DateTime(2026, 12, 11, 12, 0, 0);
+        }
+
+        public override void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(InstallKey, false);
+            base.Dispose();
         }
 
         /// <summary>Open Dental's types load once the loader's resolver is in place, as its Main puts it.</summary>
@@ -32,49 +34,26 @@ namespace Valdavik.Tests
             TestSupport.RunProgram(out output);
         }
 
-        public void Dispose()
-        {
-            Registry.LocalMachine.DeleteSubKeyTree(InstallKey, false);
-            DateTimeExtensions.GetDateTimeNow = () => DateTime.Now;
-            HttpConnection.webRequestFactory = null;
-        }
-
-        static Dictionary<string, object> Body(long mark)
-        {
-            return (Dictionary<string, object>)TestSupport.ReceivedSince(mark).Single(r => (string)r["path"] == "/v1/upload")["body"];
-        }
-
-        static List<Dictionary<string, object>> Items(Dictionary<string, object> parent, string name)
-        {
-            return parent.ContainsKey(name) ? ((System.Collections.IEnumerable)parent[name]).Cast<Dictionary<string, object>>().ToList() : new List<Dictionary<string, object>>();
-        }
-
         [Fact]
         public void HourlyUploadsCompletedAppointmentsAndChangedPatients()
         {
-            var mark = TestSupport.CloudMark();
-            string output;
-            Assert.True(TestSupport.RunProgram(out output, "/Hourly") == 0, output);
-            var body = Body(mark);
+            var body = Upload("/Hourly");
             var transactions = Items(body, "transactions").OrderBy(t => t["id"]).ToList();
             Assert.Equal(new[] { "100", "102" }, transactions.Select(t => t["id"]));
             Assert.Equal("Iris J. King, DMD", ((Dictionary<string, object>)transactions[0]["provider"])["name"]);
             Assert.False(transactions[1].ContainsKey("provider"));
             var customers = (Dictionary<string, object>)body["customers"];
-            Assert.Equal(new[] { "10" }, Items(customers, "active").Select(c => c["id"]));
-            Assert.Equal(new[] { "11", "13" }, Items(customers, "inactive").Select(c => c["id"]).OrderBy(id => id));
+            Assert.Equal(new[] { "10" }, Ids(customers, "active"));
+            Assert.Equal(new[] { "11", "13" }, Ids(customers, "inactive"));
         }
 
         [Fact]
         public void InitialDailyAndStatusRun()
         {
-            var mark = TestSupport.CloudMark();
-            string output;
-            Assert.True(TestSupport.RunProgram(out output, "/Initial") == 0, output);
-            Assert.Equal(new[] { "100", "102", "105" }, Items(Body(mark), "transactions").Select(t => (string)t["id"]).OrderBy(id => id));
+            Assert.Equal(new[] { "100", "102", "105" }, Ids(Upload("/Initial"), "transactions"));
             TestSupport.InstallTasks();
-            Assert.True(TestSupport.RunProgram(out output, "/Daily") == 0, output);
-            Assert.True(TestSupport.RunProgram(out output, "/Status") == 0, output);
+            Output("/Daily");
+            var output = Output("/Status");
             Assert.Contains("Existing patients:          4", output);
             Assert.Contains("Transactions all time:      5", output);
         }
