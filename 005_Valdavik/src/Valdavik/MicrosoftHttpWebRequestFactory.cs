@@ -109,7 +109,7 @@ namespace Valdavik
 
             public void Dispose()
             {
-                // does nothing
+                response.Close();
             }
 
             public System.IO.Stream GetResponseStream()
