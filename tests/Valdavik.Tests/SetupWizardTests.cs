@@ -95,13 +95,14 @@ namespace Valdavik.Tests
                     Assert.Equal("Valdavik.QuickbooksLoader", key.GetValue("IntegrationDllLoader"));
                     Assert.Equal("False", key.GetValue(QuickbooksLoader.USERSETTING_ZERO_BALANCE));
                 }
-                for (int i = 0; i < 1200 && installPage.Text != "Error!"; i++)
+                var console = Get<TextBox>(wizard, "consoleTextBox");
+                for (int i = 0; i < 1200 && !(installPage.Text == "Error!" && console.Text.Contains("Chilkat library is not licensed.")); i++)
                 {
                     Application.DoEvents();
                     Thread.Sleep(50);
                 }
                 Assert.Equal("Error!", installPage.Text);
-                Assert.Contains("Chilkat library is not licensed.", Get<TextBox>(wizard, "consoleTextBox").Text);
+                Assert.Contains("Chilkat library is not licensed.", console.Text);
                 Assert.True(installPage.AllowCancel);
             });
         }
