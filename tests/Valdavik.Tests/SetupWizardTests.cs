@@ -16,10 +16,11 @@ namespace Valdavik.Tests
     {
         readonly string installs = Path.Combine(Path.GetTempPath(), "valdavik-installs-" + Guid.NewGuid().ToString("N"));
 
-        /// <summary>Dentrix and QuickBooks are detected: their install folders exist.</summary>
+        /// <summary>Dentrix and QuickBooks are detected: their install folders exist. QBFC is not installed.</summary>
         public SetupWizardTests()
         {
             TestSupport.ResetRegistry();
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\QBFC13", false);
             Directory.CreateDirectory(Path.Combine(installs, "Dentrix"));
             Directory.CreateDirectory(Path.Combine(installs, "Intuit"));
             Registry.LocalMachine.CreateSubKey(DentrixLoader.REGISTRY_KEY).SetValue("ExePath", Path.Combine(installs, "Dentrix"));
