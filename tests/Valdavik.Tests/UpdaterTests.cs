@@ -150,6 +150,14 @@ namespace Valdavik.Tests
         }
 
         [Fact]
+        public void TheEarlierUpdaterStopsAtTheLicenceCheck()
+        {
+            string output;
+            Assert.NotEqual(0, TestSupport.RunExe("001/Valdavik Updater.exe", "", out output));
+            Assert.Contains("Chilkat library is not licensed.", output);
+        }
+
+        [Fact]
         public void HelpPrintsTheOptions()
         {
             string output;
