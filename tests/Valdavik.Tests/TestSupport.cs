@@ -24,13 +24,6 @@ namespace Valdavik.Tests
         }
     }
 
-    /// <summary>What the cloud stand-in received, one entry a request.</summary>
-    public class Received
-    {
-        public string method, host, path, user, userAgent, requestId;
-        public object body;
-    }
-
     public static class TestSupport
     {
         public const string BusinessID = "biz-1001";
