@@ -17,6 +17,8 @@ namespace Valdavik.Tests
             TestSupport.ResetRegistry();
             ClientState.ClearActiveState();
             DateTimeExtensions.GetDateTimeNow = () => DateTime.Now;
+            // As in a new process: the QuickBooks setup turns the hourly task's SYSTEM account off.
+            ScheduledTasksInstaller.UseSystemUserAccountHourly = true;
         }
 
         public void Dispose()
