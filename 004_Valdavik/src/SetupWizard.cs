@@ -201,9 +201,9 @@ namespace Valdavik
         {
             if (selectedLoader != null)
             {
-                var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Valdavik\\Upload Client", RegistryKeyPermissionCheck.ReadWriteSubTree);
-                // SetValue stores the Type's text form, not the Type object.
-                key.SetValue("IntegrationDllLoader", selectedLoader);
+                using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Valdavik\\Upload Client", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                    // SetValue stores the Type's text form, not the Type object.
+                    key.SetValue("IntegrationDllLoader", selectedLoader);
             }
         }
 
@@ -307,12 +307,12 @@ namespace Valdavik
             {
                 // Values are written as strings under HKLM, which needs the wizard to run with
                 // administrator rights.
-                var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Valdavik\\Upload Client", RegistryKeyPermissionCheck.ReadWriteSubTree);
-                for (int i = 0; i < userSettings.Count; i++)
-                {
-                    var value = GetUserSettingsValue(i);
-                    key.SetValue(userSettings[i].RegistryName, value);
-                }
+                using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Valdavik\\Upload Client", RegistryKeyPermissionCheck.ReadWriteSubTree))
+                    for (int i = 0; i < userSettings.Count; i++)
+                    {
+                        var value = GetUserSettingsValue(i);
+                        key.SetValue(userSettings[i].RegistryName, value);
+                    }
             }
         }
 
@@ -446,7 +446,7 @@ namespace Valdavik
             var updaterPath = Path.Combine(Path.GetDirectoryName(typeof(UploadClient).Assembly.Location), "Updater.exe");
 
             RunSetupProcess(updaterPath,
-                            "/install " + accessKeyInput.Text,
+                            "/install:" + accessKeyInput.Text,
                             UpdaterInstallExited);
         }
 

@@ -72,6 +72,8 @@ namespace Valdavik.Tests
         [Fact]
         public void TheWizardRunsThroughItsPagesToTheInstall()
         {
+            // The child must run the system chosen here, not the one saved before.
+            TestSupport.ResetRegistry("Valdavik.ROWriterLoader");
             WithWizard(TestSupport.AccessKey, (wizard, control) =>
             {
                 Assert.Equal("introPage", control.SelectedPage.Name);
@@ -91,11 +93,6 @@ namespace Valdavik.Tests
                 var installPage = Get<WizardPage>(wizard, "initialUploadPage");
                 Assert.Same(installPage, control.SelectedPage);
                 Assert.False(installPage.AllowNext);
-                using (var key = Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY))
-                {
-                    Assert.Equal("Valdavik.QuickbooksLoader", key.GetValue("IntegrationDllLoader"));
-                    Assert.Equal("False", key.GetValue(QuickbooksLoader.USERSETTING_ZERO_BALANCE));
-                }
                 var console = Get<TextBox>(wizard, "consoleTextBox");
                 for (int i = 0; i < 1200 && !(installPage.Text == "Error!" && console.Text.Contains("Chilkat library is not licensed.")); i++)
                 {
@@ -103,8 +100,14 @@ namespace Valdavik.Tests
                     Thread.Sleep(50);
                 }
                 Assert.Equal("Error!", installPage.Text);
+                Assert.Matches(@"Installing Upload Client \S+ \(Quickbooks Desktop ", console.Text);
                 Assert.Contains("Chilkat library is not licensed.", console.Text);
                 Assert.True(installPage.AllowCancel);
+                using (var key = Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY))
+                {
+                    Assert.Equal("Valdavik.QuickbooksLoader", key.GetValue("IntegrationDllLoader"));
+                    Assert.Equal("False", key.GetValue(QuickbooksLoader.USERSETTING_ZERO_BALANCE));
+                }
             });
         }
 

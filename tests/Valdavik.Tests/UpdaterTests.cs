@@ -74,14 +74,17 @@ namespace Valdavik.Tests
         [Fact]
         public void InstallAsTheWizardSendsItCopiesItselfAndSetsUpTheHourlyTask()
         {
-            TestSupport.ResetRegistry("Valdavik.NoSystemLoader", TestSupport.Credentials());
+            TestSupport.ResetRegistry("Valdavik.NoSystemLoader");
             string output;
-            Assert.Equal(0, Run(Path.Combine(ClientFolder, "Updater.exe"), "/install " + TestSupport.AccessKey, out output));
+            Assert.Equal(0, Run(Path.Combine(ClientFolder, "Updater.exe"), "/install:" + TestSupport.AccessKey, out output));
 
             Assert.Contains("SETUP: INFO: Update download tested successfully.", output);
             Assert.True(File.Exists(Path.Combine(UpdaterFolder, "Updater.exe")));
             using (var key = Registry.LocalMachine.OpenSubKey(UpdaterState.REGISTRY_KEY))
+            {
                 Assert.Equal(TestSupport.BusinessID, key.GetValue("BusinessID"));
+                Assert.Equal(TestSupport.ApiKey, key.GetValue("ApiKey"));
+            }
             using (var service = new TaskService())
             {
                 var action = (ExecAction)service.GetTask(@"\Valdavik\Updater\HourlyAutoUpdate").Definition.Actions[0];
