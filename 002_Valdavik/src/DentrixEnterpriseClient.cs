@@ -94,7 +94,18 @@ namespace Valdavik
 
         private static void InitialUpload(object sender, UploadEventArgs args)
         {
+            var client = (UploadClient)sender;
+            var state = ClientState.GetActiveState();
 
+            DentrixEnterpriseConnection.Connect();
+
+            // The initial upload reaches back 30 days from args.Now for transactions.
+            int days = 30;
+            var now = args.Now;
+            var since = now.AddDays(-days);
+            Logger.Log("Performing initial upload, past {0} days", days);
+
+            client.Upload(now, GetAllTransactions(state.LocationID, since, now), GetAllScheduledAppointments(state.LocationID, now), null, null, GetLocations(), null, null, null);
         }
 
         private static void HourlyUpload(object sender, UploadEventArgs args)

@@ -28,7 +28,8 @@ namespace Valdavik.Tests
         {
             Assert.Contains("(Dentrix Enterprise 9.1.0.200)", Output("/Status"));
             Assert.Null(DentrixEnterpriseLoader.InstallPath);
-            Assert.Contains("Running initial upload", Output("/Initial"));
+            // The initial upload passes the locations on, as the hourly one does not.
+            Assert.True(Upload("/Initial").ContainsKey("locations"));
             TestSupport.InstallTasks();
             Assert.Empty(Items(Upload("/Daily"), "transactions"));
         }
