@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
 # Makes this machine ready to build, test and start the programs, as root; safe to run again.
+# --reload loads every stand-in database afresh; without it only the missing ones are loaded.
 # Installs what is missing with apt, points the cloud host names at this machine, starts the
 # stand-ins (cloud, MariaDB, Firebird) and writes the registry content that Windows always has.
 set -euo pipefail
@@ -31,7 +32,7 @@ if ! cmp -s "$CLOUD_STATE_DIR/cert.pem" /usr/local/share/ca-certificates/valdavi
   cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 fi
 
-bash "$ROOT/stubs/databases/start.sh"
+bash "$ROOT/stubs/databases/start.sh" "$@"
 
 # Registry content that Windows always has (in the store that MONO_REGISTRY_PATH names, if set).
 csharp -e 'var lm = Microsoft.Win32.Registry.LocalMachine;

@@ -18,7 +18,7 @@ export DENTRIX_API_STATE="$TEST_HOME/dentrix-api"
 export LD_LIBRARY_PATH="$ROOT/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$ROOT/stubs/msiexec:$PATH"
 
-bash scripts/setup.sh
+bash scripts/setup.sh --reload
 # The Setup Wizard's tests show it on a display of Xvfb's.
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99

@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Starts the stand-in databases, as root, and (re)loads each one from its plain SQL file:
+# Starts the stand-in databases, as root, and loads each missing one (with --reload, each one
+# again) from its plain SQL file:
 # mariadb/*.sql into MariaDB (one database a file, named after it), firebird/*.sql into Firebird
 # databases under /var/lib/firebird/3.0/data, named after the file, through the server.
 set -euo pipefail
@@ -11,6 +12,7 @@ fi
 for sql in "$HERE"/mariadb/*.sql; do
   [ -e "$sql" ] || continue
   db="$(basename "$sql" .sql)"
+  [ "${1:-}" != --reload ] && mysql -e "USE \`$db\`" 2>/dev/null && continue
   mysql -e "DROP DATABASE IF EXISTS \`$db\`; CREATE DATABASE \`$db\`;"
   mysql "$db" < "$sql"
 done
@@ -24,6 +26,7 @@ if ls "$HERE"/firebird/*.sql >/dev/null 2>&1; then
   . /etc/firebird/3.0/SYSDBA.password
   for sql in "$HERE"/firebird/*.sql; do
     db="/var/lib/firebird/3.0/data/$(basename "$sql" .sql).fdb"
+    [ "${1:-}" != --reload ] && [ -e "$db" ] && continue
     rm -f "$db"
     { echo "CREATE DATABASE 'localhost:$db' USER '$ISC_USER' PASSWORD '$ISC_PASSWORD';"; cat "$sql"; } | isql-fb -q -b >/dev/null
   done
