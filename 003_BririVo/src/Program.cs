@@ -31,6 +31,8 @@ namespace BririVo
 
             BasicHttpBinding binding = new BasicHttpBinding();
             binding.Name = bindingName;
+            // The endpoint listens on localhost alone, so only this machine can call the service.
+            binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
 
             host.AddServiceEndpoint(serviceInterface, binding, serviceEndPointAddress);
 

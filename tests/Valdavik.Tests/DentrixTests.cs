@@ -47,6 +47,9 @@ namespace Valdavik.Tests
             using (var process = Process.Start(info))
             {
                 Assert.Equal("Service started", process.StandardOutput.ReadLine());
+                var listeners = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Where(endpoint => endpoint.Port == 9157);
+                Assert.NotEmpty(listeners);
+                Assert.All(listeners, endpoint => Assert.True(System.Net.IPAddress.IsLoopback(endpoint.Address), endpoint.ToString()));
                 var client = new DentrixAPIServiceClient(new System.ServiceModel.BasicHttpBinding(), new System.ServiceModel.EndpointAddress("http://localhost:9157/DentrixAPIService/"));
                 Assert.Equal("Received: hello", client.Ping("hello"));
                 var key = Path.Combine(Path.GetTempPath(), "DEV_USER.dtxkey");
