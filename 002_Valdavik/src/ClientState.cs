@@ -183,62 +183,67 @@ namespace Valdavik
       // CreateSubKey opens the key or creates it. These three are always written, and
       // RegistryKey.SetValue throws on a null value, so they must be set before saving.
       RegistryKey regKey = Registry.LocalMachine.CreateSubKey(LocationRegistryKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
-      regKey.SetValue("BusinessID", this.BusinessID);
-      regKey.SetValue("ApiKey", this.ApiKey);
-      regKey.SetValue("IntegrationDllLoader", this.IntegrationDllLoader);
+      try
+      {
+        regKey.SetValue("BusinessID", this.BusinessID);
+        regKey.SetValue("ApiKey", this.ApiKey);
+        regKey.SetValue("IntegrationDllLoader", this.IntegrationDllLoader);
 
-      // Null fields remove their value so a later load sees null again and applies the defaults.
-      if (this.LocationID == null)
-        regKey.DeleteValue("LocationID", false);
-      else
-        regKey.SetValue("LocationID", this.LocationID);
+        // Null fields remove their value so a later load sees null again and applies the defaults.
+        if (this.LocationID == null)
+          regKey.DeleteValue("LocationID", false);
+        else
+          regKey.SetValue("LocationID", this.LocationID);
 
-      if (!this.LastUpload.HasValue)
-        regKey.DeleteValue("LastUpload", false);
-      else
-        regKey.SetValue("LastUpload", this.LastUpload.ToString());
+        if (!this.LastUpload.HasValue)
+          regKey.DeleteValue("LastUpload", false);
+        else
+          regKey.SetValue("LastUpload", this.LastUpload.ToString());
 
-      if (this.CustomersEnabled == null)
-        regKey.DeleteValue("CustomersEnabled", false);
-      else
-        regKey.SetValue("CustomersEnabled", this.CustomersEnabled);
+        if (this.CustomersEnabled == null)
+          regKey.DeleteValue("CustomersEnabled", false);
+        else
+          regKey.SetValue("CustomersEnabled", this.CustomersEnabled);
 
-      if (this.LastCustomerUpload == null)
-        regKey.DeleteValue("LastCustomerUpload", false);
-      else
-        regKey.SetValue("LastCustomerUpload", this.LastCustomerUpload);
+        if (this.LastCustomerUpload == null)
+          regKey.DeleteValue("LastCustomerUpload", false);
+        else
+          regKey.SetValue("LastCustomerUpload", this.LastCustomerUpload);
 
-      if (this.VehiclesEnabled == null)
-        regKey.DeleteValue("VehiclesEnabled", false);
-      else
-        regKey.SetValue("VehiclesEnabled", this.VehiclesEnabled);
+        if (this.VehiclesEnabled == null)
+          regKey.DeleteValue("VehiclesEnabled", false);
+        else
+          regKey.SetValue("VehiclesEnabled", this.VehiclesEnabled);
 
-      if (this.LastVehicleUpload == null)
-        regKey.DeleteValue("LastVehicleUpload", false);
-      else
-        regKey.SetValue("LastVehicleUpload", this.LastVehicleUpload);
+        if (this.LastVehicleUpload == null)
+          regKey.DeleteValue("LastVehicleUpload", false);
+        else
+          regKey.SetValue("LastVehicleUpload", this.LastVehicleUpload);
 
-      if (this.LastTransactionHistoryUpload == null)
-        regKey.DeleteValue("LastTransactionHistoryUpload", false);
-      else
-        regKey.SetValue("LastTransactionHistoryUpload", this.LastTransactionHistoryUpload);
+        if (this.LastTransactionHistoryUpload == null)
+          regKey.DeleteValue("LastTransactionHistoryUpload", false);
+        else
+          regKey.SetValue("LastTransactionHistoryUpload", this.LastTransactionHistoryUpload);
 
-      if (this.AppointmentsEnabled == null)
-        regKey.DeleteValue("AppointmentsEnabled", false);
-      else
-        regKey.SetValue("AppointmentsEnabled", this.AppointmentsEnabled);
+        if (this.AppointmentsEnabled == null)
+          regKey.DeleteValue("AppointmentsEnabled", false);
+        else
+          regKey.SetValue("AppointmentsEnabled", this.AppointmentsEnabled);
       
-      if (this.ConfirmationsEnabled == null)
-        regKey.DeleteValue("ConfirmationsEnabled", false);
-      else
-        regKey.SetValue("ConfirmationsEnabled", this.ConfirmationsEnabled);
+        if (this.ConfirmationsEnabled == null)
+          regKey.DeleteValue("ConfirmationsEnabled", false);
+        else
+          regKey.SetValue("ConfirmationsEnabled", this.ConfirmationsEnabled);
 
-      if (this.ConnectString == null)
-        regKey.DeleteValue("ConnectString", false);
-      else
-        regKey.SetValue("ConnectString", this.ConnectString);
-
-      regKey.Close();
+        if (this.ConnectString == null)
+          regKey.DeleteValue("ConnectString", false);
+        else
+          regKey.SetValue("ConnectString", this.ConnectString);
+      }
+      finally
+      {
+        regKey.Close();
+      }
     }
 
     /// <summary>

@@ -66,7 +66,9 @@ namespace Valdavik
                 // this one call and killed in the finally block, even when the call throws.
                 process.Start();
                 process.StandardOutput.ReadLine();
-                int result = GetDentrixAPIServiceClient().RegisterUser(key_var);
+                int result;
+                using (var client = GetDentrixAPIServiceClient())
+                    result = client.RegisterUser(key_var);
 
                 // Any non-zero return code counts as failure. The helper process is still killed
                 // on the way out.
@@ -96,17 +98,19 @@ namespace Valdavik
 
             File.WriteAllBytes(exeName, Resources.CreateUser_yRtpfxD1);
 
-            var process = new Process
+            using (var process = new Process
             {
                 StartInfo =
                 {
                     FileName = exeName
                 }
-            };
-            process.Start();
-            // This waits only for the extracted utility. The DDPCreateUser process it starts can
-            // outlive it and keep the file locked.
-            process.WaitForExit();
+            })
+            {
+                process.Start();
+                // This waits only for the extracted utility. The DDPCreateUser process it starts can
+                // outlive it and keep the file locked.
+                process.WaitForExit();
+            }
 
             // Cant clean up the extracted executable due to a file locking issue with the process register with Dentrix.
             // Wait until that process terminates, then delete the temp executable
@@ -163,7 +167,8 @@ namespace Valdavik
                 process.Start();
                 process.StandardOutput.ReadLine();
 
-                connectionString = GetDentrixAPIServiceClient().GetConnectionString(userId, password);
+                using (var client = GetDentrixAPIServiceClient())
+                    connectionString = client.GetConnectionString(userId, password);
             }
             finally
             {
@@ -180,7 +185,7 @@ namespace Valdavik
         internal static DentrixAPIServiceClient GetDentrixAPIServiceClient()
         {
             // This must be the address BririVo.exe listens on. A new client is built on
-            // every call.
+            // every call, and its caller disposes it.
             string address = "http://localhost:9157/DentrixAPIService/";
             BasicHttpBinding binding = new BasicHttpBinding
             {

@@ -284,12 +284,12 @@ namespace Valdavik {
         };
 
         /// <summary>
-        /// Flags are matched as whole strings, not as bits. Any value not listed here, including
-        /// null, allows email.
+        /// Flags are matched as bits: a value holding all the bits of a code listed here, such as 9
+        /// (no phone and no email), bars email. Null or non-numeric values allow it.
         /// </summary>
         private static readonly string[] doNotEmailCodes = { PRIVACY_FLAG_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_PHONE_AND_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_CORRESPONDENCE_AND_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_PHONE_AND_NO_CORRESPONDENCE_AND_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_EMAIL, PRIVACY_FLAG_NO_COMMUNICATION };
         /// <summary>
-        /// The same exact-match rule applies: an unlisted or null flag allows phone contact.
+        /// The same bit rule applies: a flag holding none of these codes, or null, allows phone contact.
         /// </summary>
         private static readonly string[] doNotCallCodes = { PRIVACY_FLAG_NO_PHONE, PRIVACY_FLAG_NO_PHONE_AND_NO_CORRESPONDENCE, PRIVACY_FLAG_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_PHONE_AND_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_CORRESPONDENCE_AND_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_PHONE_AND_NO_CORRESPONDENCE_AND_DISCLOSURE_RESTRICTIONS, PRIVACY_FLAG_NO_COMMUNICATION };
 
@@ -322,12 +322,17 @@ namespace Valdavik {
 
         private static bool IsValidToEmail(DataRow patient) {
             string privacyFlag = patient.Field<string>("privacy_flags");
-            return !doNotEmailCodes.Contains(privacyFlag);
+            return !HasPrivacyCode(privacyFlag, doNotEmailCodes);
         }
 
         private static bool IsValidToCall(DataRow patient) {
             string privacyFlag = patient.Field<string>("privacy_flags");
-            return !doNotCallCodes.Contains(privacyFlag);
+            return !HasPrivacyCode(privacyFlag, doNotCallCodes);
+        }
+
+        internal static bool HasPrivacyCode(string privacyFlag, string[] codes) {
+            int flags = privacyFlag.ToIntDef(0);
+            return codes.Any(code => (flags & int.Parse(code)) == int.Parse(code));
         }
 
         public static bool IsCMSActivePatient(DataRow patient) {
@@ -359,13 +364,12 @@ namespace Valdavik {
             var firstVisitString = firstVisit == DateTime.MinValue ? null
                 : firstVisit.FromZoneTimeToUniversalTime().ToString("o");
 
-            // Substring(0, 1) throws on an empty or null last_name, so such a patient fails the
-            // whole batch.
+            // An empty or null last_name gives an empty or null surname.
             return new Customer() {
                 id = patient.Field<string>("patient_id"),
                 given = patient.Field<string>("first_name"),
                 //We use a single letter for surname so valdavik doesn't have to be PHI compliant
-                surname = patient.Field<string>("last_name").Substring(0, 1),
+                surname = patient.Field<string>("last_name").Initial(),
                 preferred = patient.Field<string>("preferred_name"),
                 email = patient.Field<string>("email"),
                 phone = phone,
@@ -399,14 +403,14 @@ namespace Valdavik {
             // gets a period: "Ann", "B", "Lee", "DDS" gives "Ann B. Lee, DDS".
             var name = new StringBuilder(firstName);
             name.Append(" ").Append(middleNameOrInitial);
-            if (middleNameOrInitial.Length == 1) {
+            if (middleNameOrInitial?.Length == 1) {
                 name.Append(".");
             }
-            if (middleNameOrInitial != "") { //don't leave a double space when there's no middle name
+            if (!string.IsNullOrEmpty(middleNameOrInitial)) { //don't leave a double space when there's no middle name
                 name.Append(" ");
             }
             name.Append(lastName);
-            if (suffix != "") {
+            if (!string.IsNullOrEmpty(suffix)) {
                 name.Append(", ").Append(suffix);
             }
             return name.ToString();

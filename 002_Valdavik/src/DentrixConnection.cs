@@ -101,8 +101,14 @@ namespace Valdavik
                 case DtxReaderType.Reader:
                     {
                         var reader = command.ExecuteReader();
-                        result.Load(reader, LoadOption.OverwriteChanges);
-                        reader.Close();
+                        try
+                        {
+                            result.Load(reader, LoadOption.OverwriteChanges);
+                        }
+                        finally
+                        {
+                            reader.Close();
+                        }
                         break;
                     }
                 // Columns are built from the first row read, so an empty result yields a table
@@ -110,17 +116,23 @@ namespace Valdavik
                 case DtxReaderType.ReaderSafe:
                     {
                         var reader = command.ExecuteReader();
-                        bool first = false;
-                        while (reader.Read())
+                        try
                         {
-                            if (!first)
+                            bool first = false;
+                            while (reader.Read())
                             {
-                                BuildColumnData(result, reader);
-                                first = true;
+                                if (!first)
+                                {
+                                    BuildColumnData(result, reader);
+                                    first = true;
+                                }
+                                AddDataRow(result, reader);
                             }
-                            AddDataRow(result, reader);
                         }
-                        reader.Close();
+                        finally
+                        {
+                            reader.Close();
+                        }
                         break;
                     }
                 case DtxReaderType.FaircomAdapter:

@@ -22,8 +22,8 @@ namespace Valdavik
         public const int CHANGED_SINCE_HOUR_OFFSET = 12;
 
         /// <summary>
-        /// A patient whose privacy_flags text equals any of these codes is excluded as
-        /// do-not-contact; comparison is exact text, so other codes pass.
+        /// A patient whose privacy_flags hold all the bits of any of these codes is excluded as
+        /// do-not-contact, as in DentrixClient; other codes pass.
         /// </summary>
         private const string PRIVACY_FLAG_DISCLOSURE_RESTRICTIONS = "4";
         private const string PRIVACY_FLAG_NO_PHONE_AND_DISCLOSURE_RESTRICTIONS = "5";
@@ -291,8 +291,8 @@ namespace Valdavik
 
         public static bool IsValidPatient(DataRow patient)
         {
-            // A null privacy_flags is not in the list, so the patient counts as contactable.
-            return !doNotEmailCodes.Contains(patient.Field<string>("privacy_flags"));
+            // A null privacy_flags holds no code, so the patient counts as contactable.
+            return !DentrixClient.HasPrivacyCode(patient.Field<string>("privacy_flags"), doNotEmailCodes);
         }
 
         public static bool IsCMSActivePatient(DataRow patient)
@@ -315,7 +315,7 @@ namespace Valdavik
             {
                 id = ToValdavikID(patient.Field<string>("patient_id"), patient.Field<string>("patient_db")),
                 given = patient.Field<string>("first_name"),
-                surname = patient.Field<string>("last_name").Substring(0, 1),
+                surname = patient.Field<string>("last_name").Initial(),
                 preferred = patient.Field<string>("preferred_name"),
                 email = patient.Field<string>("email"),
                 phone = phone,
@@ -596,22 +596,26 @@ namespace Valdavik
             var response = new DataTable();
             command.Connection = _connection;
             var reader = command.ExecuteReader();
-
-            var hasReadColumns = false;
-            while (reader.Read())
+            try
             {
-                // Columns are built from the first row, so a query with no rows returns a table
-                // with no columns.
-                if (!hasReadColumns)
+                var hasReadColumns = false;
+                while (reader.Read())
                 {
-                    BuildColumnData(response, reader);
-                    hasReadColumns = true;
+                    // Columns are built from the first row, so a query with no rows returns a table
+                    // with no columns.
+                    if (!hasReadColumns)
+                    {
+                        BuildColumnData(response, reader);
+                        hasReadColumns = true;
+                    }
+
+                    AddDataRow(response, reader);
                 }
-
-                AddDataRow(response, reader);
             }
-
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
 
             return response;
         }

@@ -25,13 +25,18 @@ namespace Valdavik {
 			EnsureDentrixUpdaterReference(); // In v16.2+ this assembly seems to run a LoadLibrary call from within ArchUtility.dll.
 
 			// Resolve all assemblies on demand in the installation directory:
+			var loaded = new Dictionary<string, Assembly>();
 			AppDomain.CurrentDomain.AssemblyResolve += (sender, resolve) => {
 				// Only the simple name is matched, so any requested version resolves to the
-				// installed dll. Loading from bytes leaves the file unlocked.
+				// installed dll. Loading from bytes leaves the file unlocked, and each dll is
+				// loaded once, so every request gets the same assembly.
 				var name = resolve.Name.Split(',')[0];
 				var path = InstallPath + @"\" + name + @".dll";
 				if(File.Exists(path)) {
-					return Assembly.Load(File.ReadAllBytes(path));
+					if(!loaded.ContainsKey(path)) {
+						loaded[path] = Assembly.Load(File.ReadAllBytes(path));
+					}
+					return loaded[path];
 				}
 				return null;
 			};
@@ -59,11 +64,13 @@ namespace Valdavik {
 		}
 
 		/// <summary>
-		/// True for 16.2 and any later version. Version.Parse throws FormatException when Version
-		/// is "(Not Detected)".
+		/// True for 16.2 and any later version. False when Version is "(Not Detected)".
 		/// </summary>
 		static bool VersionNeedsDentrixUpdater() {
-			var currVersion = System.Version.Parse(Version);
+			System.Version currVersion;
+			if(!System.Version.TryParse(Version, out currVersion)) {
+				return false;
+			}
 			var result = (currVersion.Major==16 && currVersion.Minor >= 2) || currVersion.Major > 16;
 			return result; ;
 		}

@@ -312,7 +312,7 @@ namespace Valdavik
             {
                 id = patient.Field<string>("patient_id"),
                 given = patient.Field<string>("first_name"),
-                surname = patient.Field<string>("last_name").Substring(0, 1), // restrict to first letter only, e.g. HIPAA
+                surname = patient.Field<string>("last_name").Initial(), // restrict to first letter only, e.g. HIPAA
                 preferred = patient.Field<string>("preferred_name"),
                 email = patient.Field<string>("email_address"),
                 phone = phone,
@@ -355,13 +355,15 @@ namespace Valdavik
                         ON A.appointment_id = D.appointment_id
                     LEFT JOIN patient P
                         ON A.patient_id = P.patient_id
-                    WHERE walkout_time >= ? and walkout_time <= ?
+                    WHERE walkout_time >= ? and walkout_time <= ? and walkout_time > ?
                     GROUP BY (A.appointment_id, A.start_time, A.patient_id, A.walkout_time, null, P.practice_id);";
             var command = EaglesoftConnection.ConstructCommand(query); ;
-            // ODBC binds ? placeholders by position, so fromDate must be added before toDate. Both
-            // bounds are inclusive.
+            // ODBC binds ? placeholders by position, so fromDate, toDate and changedSince are added
+            // in that order. Both dates are inclusive; a visit completed at changedSince was sent
+            // already.
             command.Parameters.Add("fromDate", OdbcType.DateTime).Value = fromTimestamp;
             command.Parameters.Add("toDate", OdbcType.DateTime).Value = toTimestamp;
+            command.Parameters.Add("changedSince", OdbcType.DateTime).Value = changedSince;
 
             return EaglesoftConnection.ExecuteQuery(command);
         };

@@ -78,11 +78,19 @@ namespace Valdavik
                 throw new Exception("Cannot connect to database. No connection strings detected.");
             }
             // Open either leaves the connection open, ending the search at that candidate, or
-            // throws. The exception is not caught here and leaves First.
+            // throws, and the next candidate is tried. Only the last candidate's exception leaves
+            // First.
             var connectionWorks = connectionStrings.First(conn =>
             {
                 _connection.ConnectionString = conn;
-                _connection.Open();
+                try
+                {
+                    _connection.Open();
+                }
+                catch (Exception) when (conn != connectionStrings.Last())
+                {
+                    return false;
+                }
                 return _connection.State == ConnectionState.Open;
             });
         }
@@ -125,17 +133,23 @@ namespace Valdavik
             DataTable result = new DataTable();
             command.Connection = _connection;
             var reader = command.ExecuteReader();
-            bool first = false;
-            while (reader.Read())
+            try
             {
-                if (!first)
+                bool first = false;
+                while (reader.Read())
                 {
-                    BuildColumnData(result, reader);
-                    first = true;
+                    if (!first)
+                    {
+                        BuildColumnData(result, reader);
+                        first = true;
+                    }
+                    AddDataRow(result, reader);
                 }
-                AddDataRow(result, reader);
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
             return result;
         }
         private static void BuildColumnData(DataTable table, DbDataReader reader)

@@ -22,6 +22,14 @@ namespace Valdavik
       DateTime value;
       return DateTime.TryParse(text, out value) ? DateTime.SpecifyKind(value, kind) : defaultValue;
     }
+
+    /// <summary>
+    /// The first letter of the text: empty for empty text, null for null.
+    /// </summary>
+    public static string Initial(this string text)
+    {
+      return text?.Substring(0, Math.Min(1, text.Length));
+    }
   }
 
   public static class DictionaryExtensions

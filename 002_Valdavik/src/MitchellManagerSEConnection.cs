@@ -104,12 +104,19 @@ namespace Valdavik
             if (connectionStrings.Where(conn => !String.IsNullOrWhiteSpace(conn)).ToList().Count == 0)
                 throw new Exception("Cannot connect to database. No connection strings detected.");
 
-            // First stops at the first string that opens. An exception from Open leaves this
-            // method without trying later strings.
+            // First stops at the first string that opens. A string whose Open throws gives way to
+            // the next; only the machine default's exception, the last, leaves this method.
             connectionStrings.Where(conn => !String.IsNullOrWhiteSpace(conn)).ToList().First(conn =>
             {
                 _connection.ConnectionString = conn;
-                _connection.Open();
+                try
+                {
+                    _connection.Open();
+                }
+                catch (Exception) when (conn != connectionStrings.Last())
+                {
+                    return false;
+                }
                 return _connection.State == ConnectionState.Open;
             });
         }
@@ -151,17 +158,23 @@ namespace Valdavik
             DataTable resultTable = new DataTable();
             command.Connection = _connection;
             DbDataReader reader = command.ExecuteReader();
-            bool headersDone = false;
-            while (reader.Read())
+            try
             {
-                if (!headersDone)
+                bool headersDone = false;
+                while (reader.Read())
                 {
-                    BuildColumnData(resultTable, reader);
-                    headersDone = true;
+                    if (!headersDone)
+                    {
+                        BuildColumnData(resultTable, reader);
+                        headersDone = true;
+                    }
+                    AddDataRow(resultTable, reader);
                 }
-                AddDataRow(resultTable, reader);
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
 
             return resultTable;
         }

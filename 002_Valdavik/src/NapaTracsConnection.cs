@@ -117,18 +117,21 @@ namespace Valdavik {
       command.Connection = _connection;
 
       DbDataReader reader = command.ExecuteReader();
-      var buildColumnsData = false;
+      try {
+        var buildColumnsData = false;
 
-      // Columns are built from the first row. An empty result gives a table with no columns, but
-      // callers read fields only through rows, so none are looked up.
-      while (reader.Read()) {
-        if (!buildColumnsData) {
-          BuildColumnData(table, reader);
-          buildColumnsData = true;
+        // Columns are built from the first row. An empty result gives a table with no columns, but
+        // callers read fields only through rows, so none are looked up.
+        while (reader.Read()) {
+          if (!buildColumnsData) {
+            BuildColumnData(table, reader);
+            buildColumnsData = true;
+          }
+          AddDataRow(table, reader);
         }
-        AddDataRow(table, reader);
+      } finally {
+        reader.Close();
       }
-      reader.Close();
       return table;
     }
     
@@ -136,9 +139,9 @@ namespace Valdavik {
     /// Convert an arg list object to a FbDbType required for command parameters by native C# type
     /// </summary>
     public static FbDbType MapObjectTypeToDbType(object obj) {
-      if (typeof(object).Name == typeof(DateTime).Name) {
+      if (obj is DateTime) {
         return FbDbType.Date;
-      } else if (typeof(object).Name == typeof(Int32).Name) {
+      } else if (obj is Int32) {
         return FbDbType.Integer;
       } else {
         return FbDbType.Text;

@@ -133,17 +133,23 @@ namespace Valdavik
             DataTable resultTable = new DataTable();
             command.Connection = _connection;
             DbDataReader reader = command.ExecuteReader();
-            bool headersDone = false;
-            while (reader.Read())
+            try
             {
-                if (!headersDone)
+                bool headersDone = false;
+                while (reader.Read())
                 {
-                    BuildColumnData(resultTable, reader);
-                    headersDone = true;
+                    if (!headersDone)
+                    {
+                        BuildColumnData(resultTable, reader);
+                        headersDone = true;
+                    }
+                    AddDataRow(resultTable, reader);
                 }
-                AddDataRow(resultTable, reader);
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
 
             return resultTable;
         }

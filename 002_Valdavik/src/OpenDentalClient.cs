@@ -143,13 +143,13 @@ namespace Valdavik
 		/// </summary>
 		static long? GetConfirmedLong()
 		{
-			IEnumerable<Def> defList = Type.GetType("OpenDentBusiness.DefC")
-				?.GetMethod("GetList", BindingFlags.Static)
+			IEnumerable<Def> defList = typeof(Def).Assembly.GetType("OpenDentBusiness.DefC")
+				?.GetMethod("GetList", BindingFlags.Public | BindingFlags.Static)
 				?.Invoke(null, new object[] { DefCat.ApptConfirmed }) as Def[];
 			if(defList == null)
 			{
-				defList = Type.GetType("Defs")
-					?.GetMethod("GetDefsForCategory", BindingFlags.Static)
+				defList = typeof(Def).Assembly.GetType("OpenDentBusiness.Defs")
+					?.GetMethod("GetDefsForCategory", BindingFlags.Public | BindingFlags.Static)
 					?.Invoke(null, new object[] { DefCat.ApptConfirmed }) as List<Def>;
 			}
 			if(defList == null)
@@ -327,9 +327,8 @@ namespace Valdavik
 		}
 
 		/// <summary>
-		/// Phone falls back from the preferred method to wireless, then home, then work. Only null
-		/// counts as missing, so an empty preferred number is kept. Surname is cut to its first
-		/// letter.
+		/// Phone falls back from the preferred method to wireless, then home, then work. A null or
+		/// blank number counts as missing. Surname is cut to its first letter.
 		/// </summary>
 		public static Customer CustomerFromPatient(Patient patient)
 		{
@@ -339,7 +338,7 @@ namespace Valdavik
 				(patient.PreferContactMethod == ContactMethod.HmPhone) ? patient.HmPhone : null;
 
 			// If the patient doesn't have their preferred contact method provided, select a phone number from what is available
-			phone = phone ?? patient.WirelessPhone ?? patient.HmPhone ?? patient.WkPhone;
+			phone = new[] { phone, patient.WirelessPhone, patient.HmPhone, patient.WkPhone }.FirstOrDefault(number => !string.IsNullOrWhiteSpace(number));
 
 			// Date of the patient's first visit, if known
 			var since = (patient.DateFirstVisit == DateTime.MinValue) ? null : patient.DateFirstVisit.ToUniversalTime().ToString("o");
@@ -348,7 +347,7 @@ namespace Valdavik
 			{
 				id = patient.PatNum.ToString(),
 				given = patient.FName,
-				surname = patient.LName.Substring(0, 1), // Format to Meet API spec
+				surname = patient.LName.Initial(), // Format to Meet API spec
 				preferred = patient.Preferred,
 				email = patient.Email,
 				phone = phone,

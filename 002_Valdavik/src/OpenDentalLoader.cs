@@ -24,15 +24,20 @@ namespace Valdavik
 				throw new Exception("Could not find path to OpenDental installation");
 
 			// Resolve all assemblies on demand in the OpenDental installation directory:
+			var loaded = new Dictionary<string, Assembly>();
 			AppDomain.CurrentDomain.AssemblyResolve += (sender, resolve) =>
 			{
 				var name = resolve.Name.Split(',')[0];
 				// Resolves by simple name, as in DentrixLoader, rooted at the Open Dental install
-				// folder.
+				// folder, and loads each dll once.
 				var path = Path.Combine(InstallPath, name + ".dll");
 				if (File.Exists(path))
 				{
-					return Assembly.Load(File.ReadAllBytes(path));
+					if (!loaded.ContainsKey(path))
+					{
+						loaded[path] = Assembly.Load(File.ReadAllBytes(path));
+					}
+					return loaded[path];
 				}
 				return null;
 			};

@@ -123,56 +123,60 @@ namespace Valdavik
         static void InitialUpload(object sender, UploadEventArgs args)
         {
             var client = (UploadClient)sender;
-            var scheduler = new TaskService();
-            Task hourlyUploadTask = null;
+            using (var scheduler = new TaskService())
+            using (var logger = new EventLog("Valdavik"))
+            {
+                Task hourlyUploadTask = null;
 
-            if (ScheduledTasksInstaller.TaskSchedulerIsFromXpEra)
-            {
-                hourlyUploadTask = scheduler.FindTask("HourlyUpload", true);
-            }
-            else
-            {
-                hourlyUploadTask = scheduler.GetFolder("Valdavik").AllTasks.First(task => task.Name == "HourlyUpload");
-            }
+                if (ScheduledTasksInstaller.TaskSchedulerIsFromXpEra)
+                {
+                    hourlyUploadTask = scheduler.FindTask("HourlyUpload", true);
+                }
+                else
+                {
+                    hourlyUploadTask = scheduler.GetFolder("Valdavik").AllTasks.First(task => task.Name == "HourlyUpload");
+                }
 
-            Logger.Log("Running hourly upload from task scheduler.");
-            var runtime = TimeSpan.FromMinutes(5);
-            var startTime = DateTime.Now;
-            var logger = new EventLog("Valdavik");
-            int reportedLogIndex = logger.Entries.Count;
-            hourlyUploadTask.Run();
-            bool executionFailed = false;
-            do
-            {
-                Thread.Sleep(100);
+                Logger.Log("Running hourly upload from task scheduler.");
+                var runtime = TimeSpan.FromMinutes(5);
+                var startTime = DateTime.Now;
+                int reportedLogIndex = logger.Entries.Count;
+                hourlyUploadTask.Run();
+                bool executionFailed = false;
+                do
+                {
+                    Thread.Sleep(100);
+                    executionFailed |= ReportToConsoleFromLog(ref reportedLogIndex);
+                } while (hourlyUploadTask.State == TaskState.Running && (DateTime.Now - startTime) < runtime);
+
+                var endTime = DateTime.Now;
+                Thread.Sleep(3000);  //Report from the log any late messages written after the task state resolves
                 executionFailed |= ReportToConsoleFromLog(ref reportedLogIndex);
-            } while (hourlyUploadTask.State == TaskState.Running && (DateTime.Now - startTime) < runtime);
 
-            var endTime = DateTime.Now;
-            Thread.Sleep(3000);  //Report from the log any late messages written after the task state resolves
-            executionFailed |= ReportToConsoleFromLog(ref reportedLogIndex);
+                if (hourlyUploadTask.LastTaskResult != 0 || executionFailed)
+                {
+                    throw new Exception("Scheduled task execution failed.");
+                }
+                if ((endTime - startTime) >= runtime)
+                {
+                    throw new Exception("Scheduled task timed out.");
+                }
 
-            if (hourlyUploadTask.LastTaskResult != 0 || executionFailed)
-            {
-                throw new Exception("Scheduled task execution failed.");
+                Logger.Log("Scheduled task upload completed successfully.");
             }
-            if ((endTime - startTime) >= runtime)
-            {
-                throw new Exception("Scheduled task timed out.");
-            }
-
-            Logger.Log("Scheduled task upload completed successfully.");
         }
 
         private static bool ReportToConsoleFromLog(ref int reportedLogIndex)
         {
             var executionFailed = false;
-            var logger = new EventLog("Valdavik");
-            while (reportedLogIndex < logger.Entries.Count)
+            using (var logger = new EventLog("Valdavik"))
             {
-                Console.WriteLine(logger.Entries[reportedLogIndex].Message);
-                executionFailed |= logger.Entries[reportedLogIndex].EntryType == EventLogEntryType.Error;
-                reportedLogIndex++;
+                while (reportedLogIndex < logger.Entries.Count)
+                {
+                    Console.WriteLine(logger.Entries[reportedLogIndex].Message);
+                    executionFailed |= logger.Entries[reportedLogIndex].EntryType == EventLogEntryType.Error;
+                    reportedLogIndex++;
+                }
             }
             return executionFailed;
         }

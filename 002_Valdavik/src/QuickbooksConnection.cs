@@ -56,11 +56,14 @@ namespace Valdavik
                     // match; a different company file throws instead of being used.
                     if (fileName.ToUpper() != actualFileName.ToUpper())
                     {
+                        Disconnect();
                         throw new Exception($"Attempted to connect with empty company file, it connected successfully but did not match the expected company file, so aborting. Expected {fileName} Actual {actualFileName}");
                     }
                 }
                 else
                 {
+                    sessionManager.CloseConnection();
+                    sessionManager = null;
                     throw;
                 }
             }
@@ -98,7 +101,7 @@ namespace Valdavik
         private static Version latestVersion;
         /// <summary>
         /// The result is cached for the life of the process, across reconnects. The loop keeps the
-        /// last listed entry above 1.0, not the largest: a list of 1.0, 13.0, 12.0 yields 12.0.
+        /// largest listed entry above 1.0: a list of 1.0, 13.0, 12.0 yields 13.0.
         /// </summary>
         private static Version GetLatestVersion()
         {
@@ -116,7 +119,7 @@ namespace Valdavik
                 for (int i = 0; i < supportedVersions.Count; i++)
                 {
                     Version versionNumber = Version.Parse(supportedVersions.GetAt(i));
-                    if (versionNumber > new Version(1, 0))
+                    if (versionNumber > (latestVersion ?? new Version(1, 0)))
                     {
                         latestVersion = versionNumber;
                     }

@@ -586,10 +586,10 @@ namespace Valdavik
         {
             var start_date = now;
             var end_date = start_date.AddDays(30);
-            // The query runs from the current time to 30 days later. The reported range widens
-            // this to whole days. For example, at 14:00 on day D the query covers D 14:00 to D+30
-            // 14:00, and the report covers D 00:00 to D+30 23:59:59.
-            var allScheduledAppointments = GetROWriterSEAllAppointments(start_date, end_date).AsEnumerable();
+            // The query runs from the start of today to 30 days later, so today's later appointments
+            // are in it. For example, at 14:00 on day D the query covers D 00:00 to D+30 14:00, and
+            // the report covers D 00:00 to D+30 23:59:59.
+            var allScheduledAppointments = GetROWriterSEAllAppointments(start_date.Date, end_date).AsEnumerable();
             return new Appointments()
             {
                 from = new DateTime(start_date.Year, start_date.Month, start_date.Day, 0, 0, 0).FromZoneTimeToUniversalTime().ToString("o"),

@@ -52,18 +52,22 @@ namespace Valdavik
             if (key == null || RegistryValueSearchedAndNotFound(key, valueName))
             {
                 //if it doesn't exist, open it in HKCU
+                key?.Dispose();
                 key = Registry.CurrentUser.OpenSubKey(keyName);
                 if (key == null || RegistryValueSearchedAndNotFound(key, valueName))
                 {
                     //if it still doesn't exist, then get the ProfileList of all user SIDs
                     //take a look at https://stackoverflow.com/questions/10303242/hkey-current-user-doesnt-contain-correct-registry-for-current-user-when-running for more explanation
-                    string[] userSIDArray = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList", true).GetSubKeyNames();
+                    string[] userSIDArray;
+                    using (var profileList = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList"))
+                        userSIDArray = profileList.GetSubKeyNames();
 
                     foreach (string userSID in userSIDArray)
                     {
 
                         // Only profiles whose hives are loaded appear under HKEY_USERS; others
                         // open as null.
+                        key?.Dispose();
                         key = Registry.Users.OpenSubKey(userSID + "\\" + keyName);
 
                         // If no profile matches, the key from the last SID tried is returned,
@@ -98,10 +102,11 @@ namespace Valdavik
         /// </summary>
         public static string FindRegistryValue(string keyName, string valueName)
         {
-            RegistryKey key = FindKeyInHKLMOrUser(keyName, valueName);
-
-            // Null when no key was found or the value is missing.
-            return GetRegistryValue(key, valueName);
+            using (RegistryKey key = FindKeyInHKLMOrUser(keyName, valueName))
+            {
+                // Null when no key was found or the value is missing.
+                return GetRegistryValue(key, valueName);
+            }
         }
 
         /// <summary>

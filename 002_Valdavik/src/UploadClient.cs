@@ -282,9 +282,17 @@ namespace Valdavik
             // Install Upload Task in the Task Scheduler
             var installer = GetInstaller();
             var state = new Hashtable();
-            // Install and Commit share one state dictionary. If Install throws, Commit, the state
-            // save and the initial upload are all skipped.
-            installer.Install(state);
+            // Install and Commit share one state dictionary. If Install throws, what it registered
+            // is rolled back, and Commit, the state save and the initial upload are all skipped.
+            try
+            {
+                installer.Install(state);
+            }
+            catch
+            {
+                installer.Rollback(state);
+                throw;
+            }
             installer.Commit(state);
             // Saved after the tasks exist but before the initial upload, so a failing first upload
             // leaves the setup in place.

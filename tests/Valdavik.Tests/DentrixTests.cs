@@ -117,6 +117,8 @@ namespace Valdavik.Tests
             Assert.Null(DentrixClient.GetPatientToContact(Patient(YearsAgo(10)), Patient(YearsAgo(40), DentrixClient.PRIVACY_FLAG_NO_COMMUNICATION)));
             Assert.Null(DentrixClient.GetPatientToContact(Patient(YearsAgo(30), status: "2"), guarantor));
             Assert.True(DentrixClient.IsValidPatient(Patient(YearsAgo(30), DentrixClient.PRIVACY_FLAG_NO_EMAIL)));
+            // 9 is no phone and no email together.
+            Assert.False(DentrixClient.IsValidPatient(Patient(YearsAgo(30), "9")));
         }
 
         [Fact]
@@ -127,6 +129,9 @@ namespace Valdavik.Tests
             Assert.Equal("H", customer.surname);
             Assert.StartsWith("2020-05-05", customer.since);
             Assert.Null(DentrixClient.CustomerUpdateFromPatient(Patient(YearsAgo(30))).since);
+            var patient = Patient(YearsAgo(30));
+            patient["last_name"] = "";
+            Assert.Equal("", DentrixClient.CustomerFromPatient(patient).surname);
         }
 
         [Fact]
@@ -136,6 +141,7 @@ namespace Valdavik.Tests
             Assert.Equal("Ann B. Lee, DDS", formal.Invoke(null, new object[] { "Ann", "B", "Lee", "DDS" }));
             Assert.Equal("Ann Lee", formal.Invoke(null, new object[] { "Ann", "", "Lee", "" }));
             Assert.Equal("Ann Bea Lee", formal.Invoke(null, new object[] { "Ann", "Bea", "Lee", "" }));
+            Assert.Equal("Ann Lee", formal.Invoke(null, new object[] { "Ann", null, "Lee", null }));
         }
 
         [Fact]

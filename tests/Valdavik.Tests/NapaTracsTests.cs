@@ -72,5 +72,13 @@ namespace Valdavik.Tests
             Assert.Null(NapaTracsClient.LookupProvider("SUE", providers));
             Assert.Null(NapaTracsClient.LookupProvider(null, providers));
         }
+
+        [Fact]
+        public void QueryArgumentsAreTypedByTheirValue()
+        {
+            Assert.Equal(FirebirdSql.Data.FirebirdClient.FbDbType.Date, NapaTracsConnection.MapObjectTypeToDbType(DateTime.Now));
+            Assert.Equal(FirebirdSql.Data.FirebirdClient.FbDbType.Integer, NapaTracsConnection.MapObjectTypeToDbType(7));
+            Assert.Equal(FirebirdSql.Data.FirebirdClient.FbDbType.Text, NapaTracsConnection.MapObjectTypeToDbType("K"));
+        }
     }
 }

@@ -101,6 +101,22 @@ namespace Valdavik.Tests
         }
 
         [Fact]
+        public void AConnectionStringThatFailsGivesWayToTheNextAndSurnamesMayBeEmpty()
+        {
+            EaglesoftConnection.Disconnect();
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY, true))
+            {
+                key.SetValue("DataString", Encrypt(Odbc("no_such_database"), "eaglesoft-passphrase-1001"));
+                key.SetValue("ConnectString", Odbc("eaglesoft"));
+            }
+            EaglesoftConnection.Connect("eaglesoft-passphrase-1001");
+            Assert.Equal(1, EaglesoftClient.GetEaglesoftPatients(new[] { "50" }).Rows.Count);
+            var patient = Table("patient_id, first_name, last_name, preferred_name, email_address, cell_phone, home_phone, work_phone, ext, first_visit_date",
+                new object[] { "5", "Ida", "", null, null, "5550005", null, null, null, null }).Rows[0];
+            Assert.Equal("", EaglesoftClient.CustomerFromPatient(patient).surname);
+        }
+
+        [Fact]
         public void AMinorIsReachedThroughAValidResponsibleParty()
         {
             const string columns = "patient_id, birth_date, receive_email, patient_status";
@@ -182,6 +198,25 @@ namespace Valdavik.Tests
             Assert.Equal("DatePosted", MitchellManagerSEClient.GetMitchellManagerDateTrigger());
             Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY, true).SetValue("MitchellManagerDateTrigger", "TimeOut; DROP TABLE x");
             Assert.Equal("TimeOut", MitchellManagerSEClient.GetMitchellManagerDateTrigger());
+        }
+
+        [Fact]
+        public void AConnectionStringThatFailsGivesWayToTheNext()
+        {
+            MitchellManagerSEConnection.Disconnect();
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY, true))
+                key.SetValue("ConnectString", Odbc("no_such_database"));
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(MitchellManagerSEConnection.REGISTRY_KEY_BOT_M1SK))
+                    key.SetValue("ConnectString", Odbc("SM"));
+                MitchellManagerSEConnection.Connect();
+                Assert.True(MitchellManagerSEConnection.IsConnected);
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(MitchellManagerSEConnection.REGISTRY_KEY_BOT_M1SK, false);
+            }
         }
 
         [Fact]
@@ -279,7 +314,9 @@ namespace Valdavik.Tests
             Assert.Equal("sid2@example.com", customers[0]["email"]);
             Assert.Equal(false, customers[1]["followUp"]);
             Assert.Equal(new[] { "VH1" }, Ids(body, "vehicles"));
-            var appointment = Items((Dictionary<string, object>)body["appointments"], "items").Single();
+            // AP3 is later on the day of the upload.
+            Assert.Equal(new[] { "AP1", "AP3" }, Ids((Dictionary<string, object>)body["appointments"], "items"));
+            var appointment = Items((Dictionary<string, object>)body["appointments"], "items").First();
             Assert.Equal("Tia Tech", ((Dictionary<string, object>)((System.Collections.IEnumerable)appointment["providers"]).Cast<object>().Single())["name"]);
             using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ClientState.REGISTRY_KEY))
                 Assert.Equal("103", key.GetValue("LastCustomerUpload"));

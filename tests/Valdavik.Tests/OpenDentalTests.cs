@@ -107,6 +107,12 @@ namespace Valdavik.Tests
             patient.PreferContactMethod = ContactMethod.WirelessPh;
             Assert.Equal("home", OpenDentalClient.CustomerFromPatient(patient).phone);
             Assert.Equal("A", OpenDentalClient.CustomerFromPatient(patient).surname);
+            // Open Dental keeps a missing number or name as empty text.
+            patient.PreferContactMethod = ContactMethod.Email;
+            patient.WirelessPhone = "";
+            patient.LName = "";
+            Assert.Equal("home", OpenDentalClient.CustomerFromPatient(patient).phone);
+            Assert.Equal("", OpenDentalClient.CustomerFromPatient(patient).surname);
         }
     }
 }

@@ -30,7 +30,7 @@ INSERT INTO HRO VALUES
   ('RO4', DATE_SUB(NOW(), INTERVAL 30 DAY), '101', 'WR1', '60', '53000', 'VH1', 'C');
 INSERT INTO Vehicle VALUES ('VH1', '101', '2012', 'TOY', 'Camry', 'JT1', 25, 53000), ('VH2', '102', '', '', '', '', 10, 0);
 INSERT INTO Appoints VALUES ('AP1', '101', 'RO9', 'O', '2025-06-12', 'A09:30', 'T1'),
-  ('AP2', '102', NULL, 'C', '2025-06-13', 'P02:00', NULL);
+  ('AP2', '102', NULL, 'C', '2025-06-13', 'P02:00', NULL), ('AP3', '101', NULL, 'O', '2025-06-11', 'P03:00', 'T1');
 
 CREATE USER IF NOT EXISTS 'valdavik'@'localhost' IDENTIFIED BY 'odbc-1001';
 GRANT SELECT, EXECUTE ON rowriter.* TO 'valdavik'@'localhost';
