@@ -19,8 +19,8 @@ namespace Valdavik
             {
                 if (key != null)
                 {
-                    LastETag = (string)key.GetValue("LastETag");
-                    StartingUrl = (string)key.GetValue("StartingUrl");
+                    LastETag = (string)key.GetValue("LastETag", LastETag);
+                    StartingUrl = (string)key.GetValue("StartingUrl", StartingUrl);
                 }
             }
         }
@@ -28,9 +28,15 @@ namespace Valdavik
         public void Save()
         {
             RegistryKey key = Registry.LocalMachine.CreateSubKey(REGISTRY_KEY, RegistryKeyPermissionCheck.ReadWriteSubTree);
-            key.SetValue("LastETag", LastETag);
-            key.SetValue("StartingUrl", StartingUrl);
-            key.Close();
+            try
+            {
+                key.SetValue("LastETag", LastETag);
+                key.SetValue("StartingUrl", StartingUrl);
+            }
+            finally
+            {
+                key.Close();
+            }
         }
     }
 }

@@ -158,6 +158,11 @@ namespace Valdavik.Tests
             string output;
             Assert.NotEqual(0, TestSupport.RunExe("001/Valdavik Updater.exe", "", out output));
             Assert.Contains("Chilkat library is not licensed.", output);
+            // Its state, read from its key without a starting URL, keeps the default one.
+            using (var key = Registry.LocalMachine.CreateSubKey(UpdaterState.OLD_REGISTRY_KEY))
+                key.SetValue("LastETag", "\"e1\"");
+            var stateType = System.Reflection.Assembly.LoadFrom(Path.Combine(TestSupport.BinFolder, "001", "Valdavik Updater.exe")).GetType("Valdavik.UpdaterState");
+            Assert.StartsWith("https://", (string)stateType.GetProperty("StartingUrl").GetValue(Activator.CreateInstance(stateType)));
         }
 
         [Fact]
