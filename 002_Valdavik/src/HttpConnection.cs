@@ -77,9 +77,8 @@ namespace Valdavik
     public static void SendPostRequest(string url, object data, HttpStatusCode expectedResponseStatus = HttpStatusCode.Accepted, string credentials = null)
     {
       var request = CreateRequest(url, "POST", credentials);
-      var requestStream = request.GetRequestStream();
-      new DataContractJsonSerializer(data.GetType()).WriteObject(requestStream, data);
-      requestStream.Close();
+      using (var requestStream = request.GetRequestStream())
+        new DataContractJsonSerializer(data.GetType()).WriteObject(requestStream, data);
 
       using (var response = request.GetResponse())
         AssertStatus(response, expectedResponseStatus);

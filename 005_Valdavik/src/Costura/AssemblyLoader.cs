@@ -151,7 +151,7 @@ namespace Costura
 
                 // This runs only on the first failure; later requests for the same name stop at
                 // the cache check.
-                if(assemblyName.Flags == AssemblyNameFlags.Retargetable)
+                if((assemblyName.Flags & AssemblyNameFlags.Retargetable) == AssemblyNameFlags.Retargetable)
                 {
                     return Assembly.Load(assemblyName);
                 }

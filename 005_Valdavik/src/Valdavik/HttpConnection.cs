@@ -42,10 +42,12 @@ namespace Valdavik
             request.AutomaticDecompression = DecompressionMethods.GZip;
             request.ContentType = "application/json";
 
-            var requestStream = request.GetRequestStream();
-            var serializer = new DataContractJsonSerializer(data.GetType());
-            serializer.WriteObject(requestStream, data);
-            requestStream.Close();
+            using (var requestStream = request.GetRequestStream())
+            {
+                var serializer = new DataContractJsonSerializer(data.GetType());
+                serializer.WriteObject(requestStream, data);
+                requestStream.Close();
+            }
 
             using (var response = request.GetResponse())
             {
