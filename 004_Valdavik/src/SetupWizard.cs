@@ -418,13 +418,13 @@ namespace Valdavik
             // both.
             setupProcess.OutputDataReceived += setupProcess_OutputDataReceived;
             setupProcess.ErrorDataReceived += setupProcess_OutputDataReceived;
-            setupProcess.Start();
-            setupProcess.BeginOutputReadLine();
-            setupProcess.BeginErrorReadLine();
-
+            // Attached before the start, so an exit that comes at once is not missed.
             setupProcess.EnableRaisingEvents = true;
             // Exited fires on a worker thread; the handlers marshal UI work with Invoke.
             setupProcess.Exited += runOnExit.Invoke;
+            setupProcess.Start();
+            setupProcess.BeginOutputReadLine();
+            setupProcess.BeginErrorReadLine();
         }
 
         private void UploadSetupExited(object sender, EventArgs e)
@@ -435,8 +435,8 @@ namespace Valdavik
                 return;
             }
 
-            // On success the updater is started straight from this worker thread.
-            RunUpdater();
+            // On success the updater is started from the UI thread, which reads the access key box.
+            this.Invoke(new Action(RunUpdater));
         }
 
         private void RunUpdater()
