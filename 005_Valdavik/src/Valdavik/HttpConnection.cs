@@ -46,7 +46,6 @@ namespace Valdavik
             {
                 var serializer = new DataContractJsonSerializer(data.GetType());
                 serializer.WriteObject(requestStream, data);
-                requestStream.Close();
             }
 
             using (var response = request.GetResponse())
