@@ -25,7 +25,7 @@ fi
 program="${1:?which program: UploadClient, Updater, LegacyUpdater, BririVo or Setup}"
 shift
 case "$program" in
-  LegacyUpdater) exe="$ROOT/bin/001/Valdavik Updater.exe" ;;
+  LegacyUpdater) exe="$ROOT/bin/ValdavikUpdater/Valdavik Updater.exe" ;;
   Setup)
     exe="$MSIEXEC_INSTALL_DIR/Setup.exe"
     if [ -z "${DISPLAY:-}" ]; then

@@ -156,12 +156,12 @@ namespace Valdavik.Tests
         public void TheEarlierUpdaterStopsAtTheLicenceCheck()
         {
             string output;
-            Assert.NotEqual(0, TestSupport.RunExe("001/Valdavik Updater.exe", "", out output));
+            Assert.NotEqual(0, TestSupport.RunExe("ValdavikUpdater/Valdavik Updater.exe", "", out output));
             Assert.Contains("Chilkat library is not licensed.", output);
             // Its state, read from its key without a starting URL, keeps the default one.
             using (var key = Registry.LocalMachine.CreateSubKey(UpdaterState.OLD_REGISTRY_KEY))
                 key.SetValue("LastETag", "\"e1\"");
-            var stateType = System.Reflection.Assembly.LoadFrom(Path.Combine(TestSupport.BinFolder, "001", "Valdavik Updater.exe")).GetType("Valdavik.UpdaterState");
+            var stateType = System.Reflection.Assembly.LoadFrom(Path.Combine(TestSupport.BinFolder, "ValdavikUpdater", "Valdavik Updater.exe")).GetType("Valdavik.UpdaterState");
             Assert.StartsWith("https://", (string)stateType.GetProperty("StartingUrl").GetValue(Activator.CreateInstance(stateType)));
         }
 
