@@ -6,7 +6,7 @@ using System.Net;
 namespace Valdavik
 {
   /// <summary>
-  /// IHttWebtRequest class for making HTTP/1.1 requests with the Chilkat dependency.
+  /// IHttpWebRequest class for making HTTP/1.1 requests with the Chilkat dependency.
   /// Chilkat is used because .Net's native HTTPS library has a dependency on a certificate revocation list.
   /// In test we encountered issues where the customers site was unable to access the revocation list and therefore could not upllad to Valdavik.
   /// </summary>

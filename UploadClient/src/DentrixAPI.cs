@@ -14,7 +14,7 @@ using System.Text;
 namespace Valdavik
 {
     /// <summary>
-    /// Custom extension for Dentrix developer newtork
+    /// Custom extension for Dentrix developer network
     /// https://www.dentalprogress.org/
     /// </summary>
     public static class DentrixAPI
@@ -42,12 +42,12 @@ namespace Valdavik
         // limitations on 32-bit clients
         internal static void RegisterDentrixAPIUser()
         {
-            var tempDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string key_var = Path.Combine(tempDir, "YOUR_DDP_USER_ID.dtxkey");
+            var exeFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string keyFilePath = Path.Combine(exeFolder, "YOUR_DDP_USER_ID.dtxkey");
 
             // The helper service is given this path and reads the key from it, so the file must
             // exist before RegisterUser is called.
-            File.WriteAllBytes(key_var, Resources.yRtpfxD1);
+            File.WriteAllBytes(keyFilePath, Resources.yRtpfxD1);
 
             Process process = null;
             try
@@ -68,7 +68,7 @@ namespace Valdavik
                 process.StandardOutput.ReadLine();
                 int result;
                 using (var client = GetDentrixAPIServiceClient())
-                    result = client.RegisterUser(key_var);
+                    result = client.RegisterUser(keyFilePath);
 
                 // Any non-zero return code counts as failure. The helper process is still killed
                 // on the way out.

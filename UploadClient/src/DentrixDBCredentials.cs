@@ -10,21 +10,21 @@ namespace Valdavik
         /// Creates the developer user only if a first connection test fails, then tests once more.
         /// A second failure is thrown with the connection error as its inner exception.
         /// </summary>
-        public static void Install(UploadClient UploadClient)
+        public static void Install(UploadClient uploadClient)
         {
             if(DentrixLoader.InstallPath == null)
             {
                 throw new Exception("Attempted to install Dentrix DB credentials, but no Dentrix installation was detected.");
             }
             Exception exception;
-            if (!CanConnectToDentrix(UploadClient, out exception))
+            if (!CanConnectToDentrix(uploadClient, out exception))
             {
                 Console.WriteLine("Installing Valdavik's Dentrix DDP Credentials to database...");
 
                 Valdavik.DentrixAPI.CreateUser();
 
                 // try again
-                if (CanConnectToDentrix(UploadClient, out exception))
+                if (CanConnectToDentrix(uploadClient, out exception))
                 {
                     Console.WriteLine("Dentrix DDP Credentials installed.");
                 }

@@ -345,7 +345,7 @@ namespace Valdavik
     /// The service-specific confirmation status wins over the generic CONFIRMED. Null means neither
     /// is active, and ConfirmAppointments then writes nothing.
     /// </summary>
-    public static string GetConfimationStatus()
+    public static string GetConfirmationStatus()
     {
         var statusesDict = GetAppointmentStatuses();
         var compatibleStatuses = new string[] { "CONFIRMED BY VALDAVIK", "CONFIRMED" };
@@ -391,7 +391,7 @@ namespace Valdavik
         if (appointments?.Count > 0)
         {
             // Looked up once per batch, and only when at least one appointment needs it.
-            var statusMitchellId = GetConfimationStatus();
+            var statusMitchellId = GetConfirmationStatus();
             if (statusMitchellId != null)
             {
                 foreach (var appointment in appointments)

@@ -33,15 +33,15 @@ namespace Valdavik
             QuickbooksClient.useZeroBalance = null;
             QuickbooksClient.uploadableQBClasses = null;
 
-            var fhClient = new UploadClient();
-            fhClient.options = GetOptions();
-            fhClient.ManagementSystemSetup += Setup;
-            fhClient.DisplayStatus += DisplayStatus;
-            fhClient.InitialUpload += InitialUpload;
-            fhClient.HourlyUpload += HourlyUpload;
-            fhClient.DailyUpload += DailyUpload;
+            var client = new UploadClient();
+            client.options = GetOptions();
+            client.ManagementSystemSetup += Setup;
+            client.DisplayStatus += DisplayStatus;
+            client.InitialUpload += InitialUpload;
+            client.HourlyUpload += HourlyUpload;
+            client.DailyUpload += DailyUpload;
 
-            return fhClient.RunCommand(args);
+            return client.RunCommand(args);
         }
 
         public static Options GetOptions()

@@ -97,23 +97,23 @@ namespace Valdavik
 
             Logger.Log("Uploading all changes between {0} and {1}", since, now);
 
-            string customerGPI = null;
+            string customerSince = null;
             Customers customers = null;
             // Each section is queried only when enabled in the active state. Otherwise null is
             // passed to Upload. Closed orders are always sent.
             if (ClientState.GetActiveState().IsCustomersEnabled)
             {
                 var customerResponse = GetCustomers(args.CustomerSince);
-                customerGPI = customerResponse.LastUpdate;
+                customerSince = customerResponse.LastUpdate;
                 customers = customerResponse.Customers;
             }
 
-            string vehicleGPI = null;
+            string vehicleSince = null;
             Vehicle[] vehicles = null;
             if (ClientState.GetActiveState().IsVehiclesEnabled)
             {
                 var vehicleResponse = GetVehicles(args.VehicleSince);
-                vehicleGPI = vehicleResponse.LastUpdate;
+                vehicleSince = vehicleResponse.LastUpdate;
                 vehicles = vehicleResponse.Vehicles;
             }
 
@@ -125,7 +125,7 @@ namespace Valdavik
 
             // The customer and vehicle cursors travel with the upload, together with the data they
             // cover.
-            client.Upload(now, GetRecentTransactions(since, now), appointments, customerGPI, customers, null, null, vehicleGPI, vehicles);
+            client.Upload(now, GetRecentTransactions(since, now), appointments, customerSince, customers, null, null, vehicleSince, vehicles);
         }
 
         private static void DailyUpload(object sender, UploadEventArgs args)

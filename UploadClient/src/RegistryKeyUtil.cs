@@ -26,8 +26,8 @@ namespace Valdavik
         {
             try
             {
-                using (RegistryKey localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                using (RegistryKey key = localMachine32.OpenSubKey(regKey))
+                using (RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                using (RegistryKey key = localMachine.OpenSubKey(regKey))
                     return key != null ? key.GetValue(valueName).ToString() : null;
             }
             catch
@@ -142,8 +142,8 @@ namespace Valdavik
 
             // view picks the 32- or 64-bit HKLM view, and Default follows the process's bitness.
             // The key is created if missing.
-            using (var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-            using (RegistryKey createdKey = localMachine32.CreateSubKey(regKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+            using (var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            using (RegistryKey createdKey = localMachine.CreateSubKey(regKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 createdKey.SetAccessControl(security);
             }

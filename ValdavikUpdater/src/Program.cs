@@ -9,7 +9,7 @@ namespace Valdavik
 {
     public class Updater
     {
-        public static IHttpWebRequestFactory getWebRequestFactory = new ChilkatHttpWebRequestFactory() { FollowRedirectsAutomatically = false };
+        public static IHttpWebRequestFactory webRequestFactory = new ChilkatHttpWebRequestFactory() { FollowRedirectsAutomatically = false };
 
         public static UpdaterState updaterState = new UpdaterState();
 
@@ -81,7 +81,7 @@ namespace Valdavik
         static HttpStatusCode RequestUpdateFrom(Uri url, List<Uri> redirectingUrls, out string fileName)
         {
             // Create and initialize the web request for the updater
-            var webRequest = getWebRequestFactory.Create(url.ToString());
+            var webRequest = webRequestFactory.Create(url.ToString());
             webRequest.Method = "GET";
             webRequest.AutomaticDecompression = DecompressionMethods.GZip;
             webRequest.SetHeader("If-None-Match", updaterState.LastETag);
