@@ -537,7 +537,7 @@ namespace Valdavik
         public static List<string> GetConnectionStrings()
         {    
             // Order matters: the upload client's key is tried before the ODBC data source key.
-            return new List<string>() { GetConnectionStringFromRegistry(@"SOFTWARE\Valdavik\Upload Client"), GetConnectionStringFromRegistry(REGISTRY_KEY_VALDAVIK_DENTRIX_ENTERPRISE) };
+            return new List<string>() { GetConnectionStringFromRegistry(ClientState.REGISTRY_KEY), GetConnectionStringFromRegistry(REGISTRY_KEY_VALDAVIK_DENTRIX_ENTERPRISE) };
         }
 
         private static void FindAndOpenConnection(List<string> connectionStrings)

@@ -46,7 +46,7 @@ namespace Valdavik
         {
             return new List<string>() {
                     GetEncryptedConnectionString(encryptPassphrase),
-                    RegistryKeyUtil.FindRegistryValue(@"SOFTWARE\Valdavik\Upload Client", "ConnectString"),
+                    RegistryKeyUtil.FindRegistryValue(ClientState.REGISTRY_KEY, "ConnectString"),
                     GetConnectionStringFromEaglesoftRegistryKey()
             }.Where(conn => !string.IsNullOrWhiteSpace(conn)).ToList();
 
@@ -54,7 +54,7 @@ namespace Valdavik
 
         public static string GetEncryptedConnectionString(string passphrase)
         {
-            var encryptedConnectionString = RegistryKeyUtil.FindRegistryValue(@"SOFTWARE\Valdavik\Upload Client", "DataString");
+            var encryptedConnectionString = RegistryKeyUtil.FindRegistryValue(ClientState.REGISTRY_KEY, "DataString");
             // With no stored value or no passphrase this returns null, which GetConnectionStrings
             // then filters out.
             return string.IsNullOrWhiteSpace(encryptedConnectionString) || string.IsNullOrWhiteSpace(passphrase) ?

@@ -51,12 +51,12 @@ namespace Valdavik
 
     public static string GetMitchellManagerDateTrigger()
     {
-        var dateTriggerPreference = RegistryKeyUtil.GetRegistryValue(ClientState.GetActiveState().LocationRegistryKeyName, "MitchellManagerDateTrigger");
+        var dateTriggerPreference = RegistryKeyUtil.GetRegistryValue(ClientState.GetActiveState().LocationRegistryKeyName, MitchellManagerSELoader.USERSETTING_DATE_TRIGGER);
         // The value is spliced into SQL as a column name, so only a plain identifier is accepted.
         // Anything else, or no registry value, falls back to the TimeOut column.
         if (string.IsNullOrWhiteSpace(dateTriggerPreference) || !Regex.IsMatch(dateTriggerPreference, "^[A-Za-z_][A-Za-z0-9_]*$"))
         {
-            return "TimeOut";
+            return MitchellManagerSELoader.USERSETTING_DATE_TRIGGER_DEFAULT;
         }
         return dateTriggerPreference;
     }

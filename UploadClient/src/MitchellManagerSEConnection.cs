@@ -90,7 +90,7 @@ namespace Valdavik
             // tried last.
             return new List<string>
             {
-                GetConnectionStringFromRegistry(@"SOFTWARE\Valdavik\Upload Client"),
+                GetConnectionStringFromRegistry(ClientState.REGISTRY_KEY),
                 GetConnectionStringFromRegistry(REGISTRY_KEY_BOT_M1SK),
                 GetConnectionStringFromRegistry(REGISTRY_KEY_MITCHELL1),
                 GetConnectionStringFromRegistry(REGISTRY_KEY_VALDAVIK_MITCHELL),

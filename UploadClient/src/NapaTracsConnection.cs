@@ -79,7 +79,7 @@ namespace Valdavik {
 
     public static List<string> GetConnectionStrings() {
       return new List<string> {
-                RegistryKeyUtil.FindRegistryValue(@"SOFTWARE\Valdavik\Upload Client", "ConnectString"),  // check first if we have a string set
+                RegistryKeyUtil.FindRegistryValue(ClientState.REGISTRY_KEY, "ConnectString"),  // check first if we have a string set
                 BuildConnectionString(GetNapaTracsDefaultUser(), GetNapaTracsDefaultPwd(), RegistryKeyUtil.FindRegistryValue(REGISTRY_KEY_NAPA_TRACS, "ServerPath"))  // next try default connect
             };
     }

@@ -77,7 +77,7 @@ namespace Valdavik
             // The upload client registry value is tried before the machine default.
             return new List<string>
             {
-                GetConnectionStringFromRegistry(@"SOFTWARE\Valdavik\Upload Client"),
+                GetConnectionStringFromRegistry(ClientState.REGISTRY_KEY),
                 GetDefaultConnectionString()
             };
         }

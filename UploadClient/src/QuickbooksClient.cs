@@ -86,7 +86,7 @@ namespace Valdavik
             //because the quickbooks client & executable requires a GUI install, the install now has to occur as the logged in user.
             ScheduledTasksInstaller.UseSystemUserAccountHourly = false;
 
-            RegistryKeyUtil.AllowUserPermissionsForKey(ScheduledTasksInstaller.LoggedInUserId, @"SOFTWARE\Valdavik\Upload Client", RegistryView.Default);
+            RegistryKeyUtil.AllowUserPermissionsForKey(ScheduledTasksInstaller.LoggedInUserId, ClientState.REGISTRY_KEY, RegistryView.Default);
         }
 
         static List<string> GetInstalledSoftwareNames()
@@ -513,7 +513,7 @@ namespace Valdavik
             {
                 if (!useZeroBalance.HasValue)
                 {
-                    var useZeroBalanceValue = RegistryKeyUtil.GetRegistryValue(ClientState.GetActiveState().LocationRegistryKeyName, "QuickbooksZeroBalanceOnly");
+                    var useZeroBalanceValue = RegistryKeyUtil.GetRegistryValue(ClientState.GetActiveState().LocationRegistryKeyName, QuickbooksLoader.USERSETTING_ZERO_BALANCE);
                     useZeroBalance = (useZeroBalanceValue != null) ? bool.Parse(useZeroBalanceValue) : false;
                 }
                 return useZeroBalance ?? false;
@@ -527,7 +527,7 @@ namespace Valdavik
             {
                 if (uploadableQBClasses == null)
                 {
-                    var registryClasses = RegistryKeyUtil.GetRegistryValue(ClientState.GetActiveState().LocationRegistryKeyName, "QuickbooksUploadableClasses");
+                    var registryClasses = RegistryKeyUtil.GetRegistryValue(ClientState.GetActiveState().LocationRegistryKeyName, QuickbooksLoader.USERSETTING_UPLOADABLE_CLASSES);
                     if (!string.IsNullOrWhiteSpace(registryClasses))
                     {
                         uploadableQBClasses = registryClasses.Split(',') ?? new string[0];

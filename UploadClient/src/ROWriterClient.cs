@@ -540,11 +540,11 @@ namespace Valdavik
 
         public static DateTime GetSinceDateTime(string since)
         {
-            DateTime parseResult = DateTime.Now.AddYears(-2);
+            DateTime parseResult = DateTime.Now.AddYears(-VEHICLE_HISTORY_YEARS_BACK);
             // A null or unparseable cursor starts the vehicle scan two years back, which is what a
             // first run gets.
             if (!DateTime.TryParse(since, out parseResult))
-                return DateTime.Now.AddYears(-2);
+                return DateTime.Now.AddYears(-VEHICLE_HISTORY_YEARS_BACK);
             return parseResult;
         }
 

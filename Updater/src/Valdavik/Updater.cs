@@ -337,7 +337,7 @@ namespace Valdavik
                     process.Kill();
 
                 throw new Exception(
-                    $"Child process \"{process.StartInfo.FileName}\" did not complete within {msToWait / MS_TO_WAIT_FOR_SIMILAR_PROCESS_EXIT} seconds.");
+                    $"Child process \"{process.StartInfo.FileName}\" did not complete within {msToWait / 1000} seconds.");
             }
             if (process.ExitCode != 0)
                 throw new Exception(
