@@ -142,33 +142,21 @@ namespace Valdavik
 
         private static Appointments GetAllScheduledAppointments(string locationID, DateTime now)
         {
-            var appts = new Appointments();
-
-           
-            return appts;
+            return new Appointments();
         }
         private static Appointments GetRecentlyUpdatedAppointments(string locationID, DateTime since, DateTime now)
         {
-            var appts = new Appointments();
-
-            return appts;
+            return new Appointments();
         }
 
         private static Appointment FromScheduledAppointment(object appointment, Customer customer, long confirmedLong)
         {
-            var appt = new Appointment()
-            {
-                
-            };
-
-            return appt;
+            return new Appointment();
         }
 
         private static Transaction[] GetAllTransactions(string locationID, DateTime since, DateTime now)
         {
-			var appointments = new DataTable().AsEnumerable();
-			
-            return PopulateTransactions(appointments);
+            return PopulateTransactions(new DataTable().AsEnumerable());
         }
         
         public static Transaction[] GetRecentTransactions(string locationID, DateTime since, DateTime now)
@@ -193,7 +181,7 @@ namespace Valdavik
 
             // Appointments whose patient was filtered out (inactive or do-not-contact) have no
             // entry in customers and are dropped; a missing provider just leaves provider null.
-            var transactions = appointments.Where(appointment => customers.ContainsKey(ToValdavikID(appointment.Field<string>("patient_id"), appointment.Field<string>("patient_db"))))
+            return appointments.Where(appointment => customers.ContainsKey(ToValdavikID(appointment.Field<string>("patient_id"), appointment.Field<string>("patient_db"))))
                 .Select(appointment =>
                 {
                     Provider provider = null;
@@ -201,8 +189,6 @@ namespace Valdavik
                     var customer = customers[ToValdavikID(appointment.Field<string>("patient_id"), appointment.Field<string>("patient_db"))];
                     return FromCompletedAppointment(appointment, customer, provider);
                 }).ToArray();
-
-            return transactions;
         }
         
         public static Transaction FromCompletedAppointment(DataRow appointment, Customer customer, Provider provider)
@@ -217,7 +203,7 @@ namespace Valdavik
             // With an Unspecified kind, the "o" format writes no offset suffix.
             var times = time.ToString("o");
 
-            var tx = new Transaction()
+            return new Transaction()
             {
                 id = ToValdavikID(appointment.Field<string>("appointment_id"), appointment.Field<string>("appointment_db")),
                 timestamp = times,
@@ -226,16 +212,11 @@ namespace Valdavik
                 locationID = GetAppointmentLocationID(appointment),
                 appointment = new Appointment() { id = ToValdavikID(appointment.Field<string>("appointment_id"), appointment.Field<string>("appointment_db")) }
             };
-
-            return tx;
         }
 
         public static Customers GetRecentlyUpdatedCustomers(string locationID, DateTime since, DateTime now)
         {
-            var custs = new Customers();
-            
-            
-            return custs;
+            return new Customers();
         }
 
         private static Location[] GetLocations()
@@ -256,9 +237,8 @@ namespace Valdavik
                 .Where(patient => IsValidPatient(patient) && IsCMSActivePatient(patient));
 
             // ToDictionary throws if two returned rows share the same patient_id and patient_db.
-            var customers = patientLookup.ToDictionary(patient =>
+            return patientLookup.ToDictionary(patient =>
                 ToValdavikID(patient.Field<string>("patient_id"), patient.Field<string>("patient_db")), patient => CustomerFromPatient(patient));
-            return customers;
         }
 
         /// <summary>
@@ -311,7 +291,7 @@ namespace Valdavik
 
             // DateTime.MinValue means no usable first visit date, and since is sent as null.
             string since = (firstVisitDate == DateTime.MinValue) ? null : firstVisitDate.ToString("o");
-            var cust = new Customer()
+            return new Customer()
             {
                 id = ToValdavikID(patient.Field<string>("patient_id"), patient.Field<string>("patient_db")),
                 given = patient.Field<string>("first_name"),
@@ -321,21 +301,18 @@ namespace Valdavik
                 phone = phone,
                 since = since
             };
-
-            return cust;
         }
 
         public static Dictionary<string, Provider> GetProviders(IEnumerable<string> providerIDs)
         {
             var providerLookup = GetDentrixEnterpriseProviders.Invoke(providerIDs).AsEnumerable();
 
-            var providers = providerLookup.ToDictionary(provider =>
+            return providerLookup.ToDictionary(provider =>
                 ToValdavikID(provider.Field<string>("provider_id"), provider.Field<string>("provider_db")), provider => new Provider()
             {
                 id = ToValdavikID(provider.Field<string>("provider_id"), provider.Field<string>("provider_db")),
                 name = string.Format("{0} {1}", provider.Field<string>("first_name"), provider.Field<string>("last_name"))
             });
-            return providers;
         }
 
         public static string GetVersion()
@@ -349,10 +326,8 @@ namespace Valdavik
                                     Convert.ToInt32(ver.Field<string>("BuildDBVer")) descending
                                  select ver).First();
 
-            var versionString = latestVersion.Field<string>("MajorDBVer") + "." + latestVersion.Field<string>("MinorDBVer") + "." + 
+            return latestVersion.Field<string>("MajorDBVer") + "." + latestVersion.Field<string>("MinorDBVer") + "." + 
                                 latestVersion.Field<string>("ReleaseDBVer") + "." + latestVersion.Field<string>("BuildDBVer");
-
-            return versionString;
         }
 
         // Returns the CMS ID plus the Database name

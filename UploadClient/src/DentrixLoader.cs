@@ -71,14 +71,12 @@ namespace Valdavik {
 			if(!System.Version.TryParse(Version, out currVersion)) {
 				return false;
 			}
-			var result = (currVersion.Major==16 && currVersion.Minor >= 2) || currVersion.Major > 16;
-			return result; ;
+			return (currVersion.Major==16 && currVersion.Minor >= 2) || currVersion.Major > 16;
 		}
 
 		static string GetUpdaterDestFileName() {
 			var currentRunningDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			var result = Path.Combine(currentRunningDir, "Updater.dll");
-			return result;
+			return Path.Combine(currentRunningDir, "Updater.dll");
 		}
 
 		/// <summary>
@@ -95,8 +93,7 @@ namespace Valdavik {
 				if(!string.IsNullOrWhiteSpace(regPath)){
 					candidatePaths.Insert(0, regPath);
 				}
-				var validInstallPath = candidatePaths.Find(path => Directory.Exists(path));
-				return validInstallPath;
+				return candidatePaths.Find(path => Directory.Exists(path));
 			}
 		}
 

@@ -246,7 +246,7 @@ namespace Valdavik
                 locationID = null,
                 appointment = new Appointment()
                 {
-                    id = (string)transaction.Field<string>("RO_NO")
+                    id = transaction.Field<string>("RO_NO")
                 }
             };
         }
