@@ -16,8 +16,7 @@ namespace Valdavik
         {
             string queryText = "SELECT ShopId, ShopName, CityState FROM Shops";
             OdbcCommand shopsCommand = NapaTracsEnterpriseConnection.ConstructCommand(queryText);
-            DataTable shops = NapaTracsEnterpriseConnection.ExecuteQuery(shopsCommand);
-            return shops;
+            return NapaTracsEnterpriseConnection.ExecuteQuery(shopsCommand);
         };
 
         public static Func<DateTime, DateTime, string, DataTable> GetNapaTracsEnterpriseInvoicedWorkOrders = (fromTimestamp, toTimestamp, shopIds) =>

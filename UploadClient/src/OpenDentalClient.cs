@@ -39,8 +39,7 @@ namespace Valdavik
 			// without a database.
 			Connect();
 
-			var rc = uploader.RunCommand(args);
-			return rc;
+			return uploader.RunCommand(args);
 		}
 
 		public static Options GetOptions()

@@ -124,7 +124,7 @@ namespace Valdavik
         {
             var client = (UploadClient)sender;
             using (var scheduler = new TaskService())
-            using (var logger = new EventLog("Valdavik"))
+            using (var logger = new EventLog(Logger.LOG_NAME))
             {
                 Task hourlyUploadTask = null;
 
@@ -169,7 +169,7 @@ namespace Valdavik
         private static bool ReportToConsoleFromLog(ref int reportedLogIndex)
         {
             var executionFailed = false;
-            using (var logger = new EventLog("Valdavik"))
+            using (var logger = new EventLog(Logger.LOG_NAME))
             {
                 while (reportedLogIndex < logger.Entries.Count)
                 {
