@@ -512,9 +512,10 @@ namespace Valdavik
 
         private void OutputToConsole(object sender, DataReceivedEventArgs args)
         {
-            if (consoleTextBox.InvokeRequired)
+            // The log box starts hidden, with no handle, so it would not ask for Invoke; the shown form does.
+            if (this.InvokeRequired)
             {
-                consoleTextBox.Invoke(new Action(() => OutputToConsole(sender, args)));
+                this.Invoke(new Action(() => OutputToConsole(sender, args)));
             }
             else
             {
